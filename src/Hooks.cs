@@ -367,7 +367,7 @@ static class Hooks
         try
         {
             Interlocked.Increment(ref _calls0);
-            long s = src.ToInt64();
+            long s = (long)src;
             if (s != 0)
             {
                 byte[] b = Mem.Read(s, 128);
@@ -393,7 +393,7 @@ static class Hooks
         try
         {
             Interlocked.Increment(ref _callsArch);
-            long gms = Mem.U64(spGms.ToInt64());
+            long gms = Mem.U64((long)spGms);
             // spGms points to the object pointer. Values below 0x10000 are rejected before
             // dereferencing, and the vtable compare confirms the object type.
             if (gms >= 0x10000 && Mem.U64(gms) == Gp + GmsVtableRva)
@@ -440,7 +440,7 @@ static class Hooks
         try
         {
             Interlocked.Increment(ref _calls2);
-            long g = gms.ToInt64();
+            long g = (long)gms;
             if (g != 0)
                 Plan.OnGms(Mem.U64(g + 24), g, true);
         }
@@ -535,9 +535,9 @@ static class Hooks
             nint fresh = _poolAlloc(24);
             if (fresh == IntPtr.Zero)
                 throw new InvalidOperationException("池分配返回空");
-            if (!Mem.Write(fresh.ToInt64(), new byte[24]) || !Mem.Write(p + 120, BitConverter.GetBytes(fresh.ToInt64())))
+            if (!Mem.Write((long)fresh, new byte[24]) || !Mem.Write(p + 120, BitConverter.GetBytes((long)fresh)))
                 throw new InvalidOperationException("写不进事件向量头");
-            vec = fresh.ToInt64();
+            vec = (long)fresh;
         }
 
         nint buf = Marshal.AllocHGlobal(16 * ev.Count);

@@ -63,7 +63,7 @@ internal static class Notice
             try
             {
                 // The HTTP call runs off the frame thread.
-                var st = PagesLogic.Unwrap(Web.Call("GET", "/api/state", null, null), out _);
+                var st = PagesLogic.Unwrap(Web.Call("GET", "/api/state", null, null), out string? _);
                 if (st.HasValue) text = PagesLogic.NoticeText(st.Value, zh, out tone);
             }
             catch (Exception e)

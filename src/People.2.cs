@@ -152,7 +152,7 @@ internal static partial class People
     public static bool Indexing => _indexing;
     public static bool Disabled => _disabled != null;
 
-    public static void StartIndex(bool force, bool onMiss = false)
+    public static void StartIndex(bool force = false, bool onMiss = false)
     {
         if (_indexing || _disabled != null || _gp == 0) return;
         if (!force && _byIndex.Count > 0 && !onMiss) return;

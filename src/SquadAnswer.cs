@@ -19,10 +19,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.UIElements;
-using MoveItem = SquadTransfer.Move;
-using NamedPlayer = SquadPick.NamedPlayer;
-using ProfilePlayer = SquadProfile.ProfilePlayer;
-using ScopeTraits = PlayerScope.Traits;
 using Thread = System.Threading.Thread;
 
 namespace FmFc;

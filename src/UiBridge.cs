@@ -222,14 +222,14 @@ internal static class UiBridge
         catch (Exception e) { Block("点击“" + label + "”出错：" + e.Message); return false; }
     }
     /// <summary>
-    /// A Ready plan may be acted on. A Claimed plan may be acted on only while a run we already
+    /// An Armed plan may be acted on. A Claimed plan may be acted on only while a run we already
     /// started is in progress. Anything else stops all clicking.
     /// </summary>
     private static bool PlanAllows()
     {
         var p = AutoSkipCtl.Plan;
         if (p == null || !Settings.AutoSkip || p != Plan.Current) return false;
-        lock (Plan.Gate) return p.State == PlanState.Ready || (p.State == PlanState.Claimed && AutoSkipCtl.Started);
+        lock (Plan.Gate) return p.State == PlanState.Armed || (p.State == PlanState.Claimed && AutoSkipCtl.Started);
     }
 
     // the screen shows exactly the two clubs of the planned fixture (never "another match"): one name each
@@ -310,9 +310,9 @@ internal static class UiBridge
     private static void AutoSkipStep(Plan plan, float now)
     {
         PlanState ps; lock (Plan.Gate) ps = plan.State;
-        // A plan that was replaced, or that left Ready (Claimed is allowed once we have started),
+        // A plan that was replaced, or that left Armed (Claimed is allowed once we have started),
         // drops the plan and goes idle without clicking.
-        if (plan != Plan.Current || (ps != PlanState.Ready && !(ps == PlanState.Claimed && AutoSkipCtl.Started)))
+        if (plan != Plan.Current || (ps != PlanState.Armed && !(ps == PlanState.Claimed && AutoSkipCtl.Started)))
         {
             AutoSkipCtl.Plan = null;
             AutoSkipCtl.Set("idle", plan != Plan.Current ? "方案已被新的取代或取消" : "方案已不是“已就绪”：" + ps);

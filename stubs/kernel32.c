@@ -1,0 +1,1 @@
+int fmfc_placeholder;
