@@ -379,9 +379,8 @@ namespace SI.Bindable
     /// <summary>A screen's id.</summary>
     public class PanelID : UnityEngine.Object
     {
+        /// <summary>The screen's id, kept as the object's name.</summary>
         public PanelID(string name) { this.name = name; }
-        /// <summary>The id text. Declared here (hiding UnityEngine.Object.name, whose stand-in lives in Unity.cs) so it can be set.</summary>
-        public new string name { get; }
     }
 
     /// <summary>A screen. The host calls Show / Bind / OnAttachToPanel when it shows one; the plug-in patches them.</summary>
