@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BepInEx;
+using BepInEx.Logging;
+using FmFc;
+using GameStub;
+using UnityEngine;
+
+namespace FmFcExample;
+
+/// <summary>
+/// Plays the host's part around the real plug-in: the game's memory (game_plugin.dll), BepInEx's
+/// loading of the plug-in, the frame loop on the main thread and the game's screens, driven by
+/// commands typed on standard input.
+/// </summary>
+static class Program
+{
+    const string Help = "commands: open prefs|lineup · list · click <text> · type <text> · wait <seconds> · help · quit";
+
+    static int Main(string[] args)
+    {
+        // The data folder holds BepInEx/config and BepInEx/LogOutput.log: --data DIR, else FMFC_DATA, else ./example-data.
+        int at = Array.IndexOf(args, "--data");
+        string data = at >= 0 && at + 1 < args.Length ? args[at + 1]
+            : Environment.GetEnvironmentVariable("FMFC_DATA") ?? Path.Combine(Environment.CurrentDirectory, "example-data");
+        Paths.SetRoot(Path.Combine(data, "BepInEx"));
+
+        using var memory = GameMemory.Create(Roster.Clubs, Roster.GameDate);
+        var game = new GameScreens();
+
+        // As BepInEx does: create the plug-in's class and call its Load once, on the main thread.
+        var loader = new ManualLogSource("BepInEx");
+        loader.LogInfo("Loading [FmFc 0.3.1]");
+        var plugin = new Plugin();
+        plugin.Load();
+        loader.LogInfo("Loaded [FmFc 0.3.1]; data folder " + Path.GetFullPath(data));
+        Console.WriteLine(Help);
+
+        var commands = new BlockingCollection<string>();
+        new Thread(() =>
+        {
+            string line;
+            while ((line = Console.ReadLine()) != null) commands.Add(line);
+            commands.CompleteAdding();
+        }) { IsBackground = true, Name = "stdin" }.Start();
+
+        while (true)
+        {
+            Frames(1);
+            if (!commands.TryTake(out var line, 16))
+            {
+                if (commands.IsCompleted) return 0;
+                continue;
+            }
+            line = line.Trim();
+            if (line.Length == 0) continue;
+            int sp = line.IndexOf(' ');
+            string verb = sp < 0 ? line : line[..sp], rest = sp < 0 ? "" : line[(sp + 1)..].Trim();
+            if (verb == "quit") return 0;
+            var before = game.Texts();
+            string said = verb switch
+            {
+                "open" => "opened " + game.Open(rest),
+                "list" => string.Join("\n", before.Select(t => $"  {t.Name}: {t.Text}")),
+                "click" => Click(game, before, rest),
+                "type" => Type(game, rest),
+                "wait" => Wait(rest),
+                "help" => Help,
+                _ => "unknown command; " + Help,
+            };
+            Console.WriteLine("> " + line);
+            Console.WriteLine(said);
+            if (verb != "list") Changes(before, game);
+        }
+    }
+
+    static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++) { FrameLoop.Frame(); if (n > 1) Thread.Sleep(16); }
+    }
+
+    /// <summary>Clicks the shown text that equals the given one (else the first that contains it), through the panel.</summary>
+    static string Click(GameScreens game, List<(string Name, string Text, UnityEngine.UIElements.VisualElement El)> texts, string what)
+    {
+        var hit = texts.LastOrDefault(t => t.Text.Trim() == what);
+        if (hit.El == null) hit = texts.LastOrDefault(t => t.Text.Contains(what));
+        if (hit.El == null) return "no shown text \"" + what + "\"";
+        bool landed = game.Ui.Click(hit.El);
+        return landed ? $"clicked {hit.Name} \"{hit.Text}\"" : $"\"{hit.Text}\" is covered; the click landed elsewhere";
+    }
+
+    static string Type(GameScreens game, string text)
+    {
+        var focused = game.Ui.visualTree.focusController?.focusedElement;
+        if (focused == null) return "no field has the focus (click one first)";
+        game.Ui.Type(text);
+        return "typed \"" + text + "\"";
+    }
+
+    static string Wait(string seconds)
+    {
+        if (!double.TryParse(seconds, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var s) || s < 0)
+            return "wait <seconds>";
+        var until = DateTime.UtcNow.AddSeconds(s);
+        while (DateTime.UtcNow < until) { Frames(1); Thread.Sleep(16); }
+        return $"waited {s} s";
+    }
+
+    /// <summary>Runs a few frames, then prints the texts that appeared and disappeared.</summary>
+    static void Changes(List<(string Name, string Text, UnityEngine.UIElements.VisualElement El)> before, GameScreens game)
+    {
+        Frames(6);
+        var was = before.Select(t => t.Name + ": " + t.Text).ToList();
+        var now = game.Texts().Select(t => t.Name + ": " + t.Text).ToList();
+        foreach (var t in now.Except(was)) Console.WriteLine("  + " + t);
+        foreach (var t in was.Except(now)) Console.WriteLine("  - " + t);
+    }
+}

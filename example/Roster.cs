@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GameStub;
+
+namespace FmFcExample;
+
+/// <summary>The two clubs of the next match: the same players go into the game's memory and its binding graph.</summary>
+static class Roster
+{
+    public const int ManagerId = 9001;
+    public static readonly DateTime GameDate = new(2026, 3, 14);
+
+    static readonly string[] First = { "Tom", "Ben", "Sam", "Leo", "Max", "Dan", "Joe", "Ian", "Ray", "Eli", "Guy", "Kai", "Ned", "Oli", "Pat", "Rob" };
+    static readonly string[] Second = { "Ashby", "Brook", "Carter", "Dale", "Ellis", "Frost", "Grant", "Hale", "Irwin", "Jones", "Kerr", "Lane", "Moss", "Nash", "Owen", "Price" };
+    // GK, four defenders, three midfielders, three forwards, then the bench.
+    public static readonly int[] Positions = { 1, 2, 2, 2, 2, 4, 4, 4, 8, 8, 8, 1, 2, 4, 8, 4 };
+
+    public static readonly ClubSpec Home = Club("Home Club", "Home", 101, 1000, 0);
+    public static readonly ClubSpec Away = Club("Away Club", "Away", 202, 2000, 5);
+
+    static ClubSpec Club(string name, string shortName, uint teamId, int firstId, int shift) =>
+        new(name, shortName, teamId, Enumerable.Range(0, 16).Select(i => new PlayerSpec(
+            firstId + i + 1, First[(i + shift) % 16], Second[(i + 2 * shift) % 16], i == 9 ? "Nino" : "",
+            new DateTime(1994 + i % 9, 1 + i % 12, 1 + (i * 3) % 28), AlsoNonPlayer: i == 15)).ToList());
+
+    public static string NameOf(PlayerSpec p) => p.CommonName.Length > 0 ? p.CommonName : p.FirstName + " " + p.SecondName;
+
+    public static IEnumerable<ClubSpec> Clubs => new[] { Home, Away };
+}
