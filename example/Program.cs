@@ -89,8 +89,25 @@ static class Program
         var hit = texts.LastOrDefault(t => t.Text.Trim() == what);
         if (hit.El == null) hit = texts.LastOrDefault(t => t.Text.Contains(what));
         if (hit.El == null) return "no shown text \"" + what + "\"";
+        ScrollIntoView(game, hit.El);
         bool landed = game.Ui.Click(hit.El);
         return landed ? $"clicked {hit.Name} \"{hit.Text}\"" : $"\"{hit.Text}\" is covered; the click landed elsewhere";
+    }
+
+    /// <summary>As a user would: turns the wheel over the scroll view until the element's centre is in its viewport.</summary>
+    static void ScrollIntoView(GameScreens game, UnityEngine.UIElements.VisualElement el)
+    {
+        var sv = el.parent;
+        while (sv != null && sv is not UnityEngine.UIElements.ScrollView) sv = sv.parent;
+        if (sv is not UnityEngine.UIElements.ScrollView view) return;
+        for (int i = 0; i < 200; i++)
+        {
+            Rect port = view.contentViewport.worldBound;
+            float y = el.worldBound.center.y;
+            if (y >= port.y && y <= port.y + port.height) return;
+            game.Ui.Scroll(port.center, y > port.y + port.height ? 1 : -1);
+            Frames(1);
+        }
     }
 
     static string Type(GameScreens game, string text)
