@@ -141,6 +141,8 @@ sealed class GameScreens
         p.style.unityFontDefinition = new StyleFontDefinition(_font);
         p.style.backgroundColor = new StyleColor(new Color(0.12f, 0.14f, 0.18f, 1f));
         p.style.color = new StyleColor(new Color(0.9f, 0.9f, 0.9f, 1f));
+        // A screen fills what is left of the window; a dialog floats above it.
+        p.style.flexGrow = 1;
         if (dialog)
         {
             p.style.position = new StyleEnum<Position>(Position.Absolute);
@@ -200,6 +202,7 @@ sealed class GameScreens
         }
         tabs[0].Tab.AddToClassList(ActiveTab);
         foreach (var (_, pg) in tabs.Skip(1)) pg.style.display = new StyleEnum<DisplayStyle>(DisplayStyle.None);
+        page.style.flexGrow = group.style.flexGrow = content.style.flexGrow = 1;
         group.Add(bar);
         group.Add(content);
         page.Add(Text("screen-title", "偏好选择"));
@@ -212,6 +215,7 @@ sealed class GameScreens
     {
         var p = NewPanel("TeamSelectionTitleBar");
         p.style.height = 90;
+        p.style.flexGrow = 0;
         p.Add(Text("title-text", Roster.Home.Name + " vs " + Roster.Away.Name));
         p.Add(Text("subtitle-text", "阵容选择"));
         return p;

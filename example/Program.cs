@@ -90,8 +90,10 @@ static class Program
         if (hit.El == null) hit = texts.LastOrDefault(t => t.Text.Contains(what));
         if (hit.El == null) return "no shown text \"" + what + "\"";
         ScrollIntoView(game, hit.El);
-        bool landed = game.Ui.Click(hit.El);
-        return landed ? $"clicked {hit.Name} \"{hit.Text}\"" : $"\"{hit.Text}\" is covered; the click landed elsewhere";
+        var at = game.Ui.Click(hit.El.worldBound.center);
+        for (var e = at; e != null; e = e.parent)
+            if (e == hit.El) return $"clicked {hit.Name} \"{hit.Text}\"";
+        return $"\"{hit.Text}\" at {hit.El.worldBound.center} is covered: the click landed on {at?.GetType().Name} \"{at?.name}\" {at?.worldBound.ToString()}";
     }
 
     /// <summary>As a user would: turns the wheel over the scroll view until the element's centre is in its viewport.</summary>
