@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
+using System.Threading.Tasks;
 using BepInEx;
 using Xunit;
 
@@ -10,7 +11,7 @@ namespace FmFc.Tests;
 public class PluginStartTests
 {
     [Fact]
-    public void Load_serves_the_api_on_its_port_and_the_hooks_wait_for_the_game_module()
+    public async Task Load_serves_the_api_on_its_port_and_the_hooks_wait_for_the_game_module()
     {
         TestHost.Init();
         // As BepInEx does: create the plug-in class, then call Load once.
@@ -21,8 +22,8 @@ public class PluginStartTests
         string body = "";
         for (int i = 0; i < 50 && body.Length == 0; i++)
         {
-            try { body = http.GetStringAsync("http://127.0.0.1:18767/api/nothing").GetAwaiter().GetResult(); }
-            catch (HttpRequestException) { Thread.Sleep(100); }
+            try { body = await http.GetStringAsync("http://127.0.0.1:18767/api/nothing"); }
+            catch (HttpRequestException) { await Task.Delay(100); }
         }
         Assert.Equal("{\"ok\":false,\"error\":\"没有这个接口: /api/nothing\"}", body);
 
