@@ -28,7 +28,6 @@ sealed class GameScreens
     public GameScreens()
     {
         GameSubsystems.Register(_graph);
-        GameSubsystems.Register<Bindings>(_graph);
         ManualSingleton<InputManager>.Instance = new InputManager();
         foreach (var a in new[] { ("Continue", "<Keyboard>/space"), ("Back", "<Keyboard>/escape"), ("Search", "<Keyboard>/f") })
             InputSystem.AddAction(a.Item1, a.Item2);
