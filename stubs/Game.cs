@@ -171,9 +171,6 @@ namespace SI.Input
         {
             foreach (var k in _blocks.Keys.Where(k => k.requester == requester).ToList()) _blocks.Remove(k);
         }
-
-        /// <summary>For the host: whether any requester blocks this action.</summary>
-        public bool IsBlocked(InputAction action) => _blocks.Values.Any(s => s.Contains(action));
     }
 }
 

@@ -75,11 +75,8 @@ namespace GameStub
         public int VecAssignRva => _labels["vec_assign"];
         public int PoolAllocRva => _labels["pool_alloc"];
         public int DateRva => _labels["date"];
-        /// <summary>Vtable RVA of (mangled class name, sub-object offset).</summary>
-        public int VtableRva(string rtti, int offset) => _vtables[(rtti, offset)];
 
         public PlayerObject Player(int id) => Players.First(p => p.Spec.Id == id);
-        public TeamObject Team(uint teamId) => Teams.First(t => t.Club.TeamId == teamId);
 
         public static GameMemory Create(IEnumerable<ClubSpec> clubs, DateTime gameDate) => new(clubs.ToList(), gameDate);
 

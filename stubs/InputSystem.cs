@@ -53,9 +53,7 @@ namespace UnityEngine.InputSystem
         public Guid id { get; } = Guid.NewGuid();
         public string name { get; }
         public ReadOnlyArray<InputBinding> bindings { get; }
-        public bool enabled { get; private set; } = true;
-        public void Enable() => enabled = true;
-        public void Disable() => enabled = false;
+        public bool enabled { get; } = true;
     }
 
     /// <summary>Non-blittable struct in Unity, a class under Il2CppInterop.</summary>

@@ -493,7 +493,6 @@ namespace UnityEngine.UIElements
         public bool ClassListContains(string cls) => _classes.Contains(cls);
         public void AddToClassList(string cls) { if (!_classes.Contains(cls)) _classes.Add(cls); }
         public void RemoveFromClassList(string cls) => _classes.Remove(cls);
-        public IEnumerable<string> GetClasses() => _classes;
 
         /// <summary>Text this element shows itself (measured by the layout), or null.</summary>
         internal virtual string ShownText => null;
