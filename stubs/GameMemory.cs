@@ -40,7 +40,7 @@ namespace GameStub
 
     public sealed record TeamObject(ClubSpec Club, long Address);
 
-    public sealed unsafe class GameMemory : IDisposable
+    public sealed unsafe partial class GameMemory : IDisposable
     {
         public const string ModuleName = "game_plugin.dll";
         public const string RtPlayer = ".?AVACTUAL_PLAYER@db@@";
