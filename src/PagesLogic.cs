@@ -223,7 +223,7 @@ namespace FmFc
         {
             state = S(data, "state") ?? "";
             // Search results never mark starters.
-            return A(data, "results").Select(p => new PlayerItem { Id = N(p, "id"), Name = S(p, "name") ?? "" }).ToList();
+            return A(data, "items").Select(p => new PlayerItem { Id = N(p, "id"), Name = S(p, "name") ?? "" }).ToList();
         }
 
         // ---- 给界面看的行 ----
@@ -250,15 +250,15 @@ namespace FmFc
             var sb = new StringBuilder();
             // Chinese shows the backend's text, English the raw state code.
             sb.Append(zh ? S(p, "text") : st).Append(Z(zh, $"（{N(p, "my")}:{N(p, "opp")}，我方:对方）", $" ({N(p, "my")}:{N(p, "opp")}, us:them)"));
-            var exp = P(p, "expiresInSec");
+            var exp = P(p, "expiresIn");
             // Whole minutes, rounded down: 119 seconds shows 1.
             if (exp.ValueKind == JsonValueKind.Number) sb.Append(Z(zh, $"\u3000还剩 {exp.GetInt32() / 60} 分钟有效", $"  {exp.GetInt32() / 60} min left"));
-            if (B(p, "hasStats")) sb.Append(Z(zh, "\u3000带球队统计", "  with team stats"));
+            if (B(p, "stats")) sb.Append(Z(zh, "\u3000带球队统计", "  with team stats"));
             var note = S(p, "note");
             if (!string.IsNullOrEmpty(note)) sb.Append('\n').Append(note);
             // Only shown for armed plans.
-            if (st == "armed" && N(p, "seenOld") > 0) sb.Append('\n').Append(Z(zh, $"见到我方已有结果 {N(p, "seenOld")} 份，日期都不是今天（对不上就不改）。最近一份：{S(p, "lastSeen")}",
-                $"Saw {N(p, "seenOld")} older results of ours (other dates)."));
+            if (st == "armed" && N(p, "seenMine") > 0) sb.Append('\n').Append(Z(zh, $"见到我方已有结果 {N(p, "seenMine")} 份，日期都不是今天（对不上就不改）。最近一份：{S(p, "lastSeen")}",
+                $"Saw {N(p, "seenMine")} older results of ours (other dates)."));
             return new Line(Z(zh, "比赛计划", "Match plan"), sb.ToString(), tone);
         }
 
@@ -268,12 +268,12 @@ namespace FmFc
             if (string.IsNullOrEmpty(club)) return new Line(Z(zh, "我的球队", "My club"), Z(zh, "没选", "not set"), Tone.Warn);
             var sb = new StringBuilder(club);
             var tone = Tone.Ok;
-            if (B(s, "ambiguous"))
+            if (B(s, "clubAmbiguous"))
             {
                 sb.Append(Z(zh, "（有好几个同名球队，请重新选带编号的）", " (several clubs share this name: pick the one with the number)"));
                 tone = Tone.Bad;
             }
-            long my = N(s, "myTeams");
+            long my = N(s, "clubMatches");
             if (my > 0) sb.Append(Z(zh, $"（已对上 {my} 个球队对象）", $" (matched {my} team objects)"));
             else
             {
@@ -281,8 +281,8 @@ namespace FmFc
                 // Only an Ok tone is lowered here, so an ambiguous club stays Bad.
                 if (tone == Tone.Ok) tone = Tone.Warn;
             }
-            var auto = P(s, "autoClub");
-            if (Has(auto)) sb.Append(Z(zh, "（自动认定：" + S(auto, "at") + "）", " (auto: " + S(auto, "at") + ")"));
+            var auto = S(s, "autoClubInfo");
+            if (!string.IsNullOrEmpty(auto)) sb.Append(Z(zh, "（自动认定：" + auto + "）", " (auto: " + auto + ")"));
             return new Line(Z(zh, "我的球队", "My club"), sb.ToString(), tone);
         }
 
@@ -294,8 +294,8 @@ namespace FmFc
             if (B(hooks, "ok"))
             {
                 var calls = P(hooks, "calls");
-                list.Add(new Line(Z(zh, "钩子", "Hooks"), Z(zh, $"已安装（复制 {N(calls, "copy")} / 赛事统计 {N(calls, "comp")}（带名单 {N(calls, "compWithGms")}）/ 记账 {N(calls, "stats")} 次调用）",
-                    $"installed (copy {N(calls, "copy")} / comp {N(calls, "comp")} ({N(calls, "compWithGms")} with squads) / stats {N(calls, "stats")} calls)"), Tone.Ok));
+                list.Add(new Line(Z(zh, "钩子", "Hooks"), Z(zh, $"已安装（复制 {N(calls, "assign")} / 赛事统计 {N(calls, "comp")}（带名单 {N(calls, "gms")}）/ 记账 {N(calls, "stats")} 次调用）",
+                    $"installed (copy {N(calls, "assign")} / comp {N(calls, "comp")} ({N(calls, "gms")} with squads) / stats {N(calls, "stats")} calls)"), Tone.Ok));
                 var arch = S(hooks, "archive") ?? "";
                 // The archive status is compared with the literal 已安装 in both languages; any other
                 // value shows as Warn with no call count.
@@ -310,13 +310,13 @@ namespace FmFc
             list.Add(ClubLine(s, zh));
 
             var people = P(s, "people");
-            list.Add(new Line(Z(zh, "球员索引", "Player index"), Z(zh, $"{S(people, "state")}（已见球队 {N(s, "seenTeams")} 个）", $"{S(people, "state")} ({N(s, "seenTeams")} teams seen)"), Tone.Text));
+            list.Add(new Line(Z(zh, "球员索引", "Player index"), Z(zh, $"{S(people, "state")}（已见球队 {N(s, "clubsSeen")} 个）", $"{S(people, "state")} ({N(s, "clubsSeen")} teams seen)"), Tone.Text));
 
             list.Add(PlanLine(s, zh));
 
-            var a = P(s, "autoSkip");
+            var a = P(s, "autoskip");
             var astate = S(a, "state");
-            var atext = (B(s, "autoSkipEnabled") ? Z(zh, "开", "on") : Z(zh, "关", "off")) + (Has(a) ? "\u3000" + astate + "：" + S(a, "text") : "");
+            var atext = (B(s, "autoSkip") ? Z(zh, "开", "on") : Z(zh, "关", "off")) + (Has(a) ? "\u3000" + astate + "：" + S(a, "text") : "");
             if (Has(a) && astate == "blocked")   // 卡住时带上最后几条日志
             {
                 var log = Strs(a, "log");
@@ -326,13 +326,13 @@ namespace FmFc
             // done is Ok and blocked is Bad; other states and a missing autoSkip are Dim.
             list.Add(new Line(Z(zh, "自动跳过", "Auto skip"), atext, astate == "done" ? Tone.Ok : astate == "blocked" ? Tone.Bad : Tone.Dim));
 
-            var ui = S(s, "ui");
+            var ui = S(s, "panel");
             if (!string.IsNullOrEmpty(ui)) list.Add(new Line(Z(zh, "界面模块", "UI side"), ui!, Tone.Dim));
             var dir = S(s, "exportDir");
             if (!string.IsNullOrEmpty(dir)) list.Add(new Line(Z(zh, "导出目录", "Export folder"), dir!, Tone.Dim));
 
             // Only hook items that report an rva are listed, each as "name rva".
-            var rvas = A(hooks, "items").Where(i => !string.IsNullOrEmpty(S(i, "rva"))).Select(i => S(i, "name") + " " + S(i, "rva")).ToList();
+            var rvas = A(hooks, "items").Where(i => !string.IsNullOrEmpty(S(i, "at"))).Select(i => S(i, "name") + " " + S(i, "at")).ToList();
             if (rvas.Count > 0) list.Add(new Line(Z(zh, "钩子地址", "Hook RVAs"), string.Join("；", rvas), Tone.Dim));
 
             return list;
@@ -343,16 +343,16 @@ namespace FmFc
         {
             goals = new List<string[]>();
             var list = new List<Line>();
-            var last = P(s, "last");
+            var last = P(s, "analys");
             if (!Has(last))
             {
                 list.Add(new Line("", Z(zh, "还没有。插件改写过一场比赛后，这里显示改写的明细。", "Nothing yet. After the plugin has rewritten a match, the details show here."), Tone.Dim));
                 return list;
             }
             bool home = B(last, "mineHome");
-            list.Add(new Line(Z(zh, "比赛", "Match"), S(last, "teams") + Z(zh, $"（{(home ? "我方主场" : "我方客场")}，{S(last, "date")}，{S(last, "at")} 改写）", $" ({(home ? "home" : "away")}, {S(last, "date")}, rewritten {S(last, "at")})")));
+            list.Add(new Line(Z(zh, "比赛", "Match"), S(last, "teamsText") + Z(zh, $"（{(home ? "我方主场" : "我方客场")}，{S(last, "date")}，{S(last, "at")} 改写）", $" ({(home ? "home" : "away")}, {S(last, "date")}, rewritten {S(last, "at")})")));
 
-            var planned = S(last, "planned");
+            var planned = S(last, "chosen");
             var seen = S(last, "finalSeen");
             var score = Z(zh, $"引擎 {S(last, "engine")} → 录入 {planned}（主:客）",
                                   $"engine {S(last, "engine")} → entered {planned} (home:away)");
@@ -363,10 +363,10 @@ namespace FmFc
             else score += Z(zh, "；赛事统计还没处理到", "; not processed by the competition stats yet");
             list.Add(new Line(Z(zh, "比分", "Score"), score, tone));
 
-            list.Add(new Line(Z(zh, "改了几个", "Changed"), Z(zh, $"比分对象 {N(last, "patchedSrc")} 个（另有 {N(last, "alreadyOk")} 个已经是新值），球员/射门记录 {N(last, "gmsPatched")} 场，射门事件 {N(last, "shots")} 个",
-        $"{N(last, "patchedSrc")} score objects ({N(last, "alreadyOk")} already new), {N(last, "gmsPatched")} player/shot records, {N(last, "shots")} shot events"), Tone.Dim));
+            list.Add(new Line(Z(zh, "改了几个", "Changed"), Z(zh, $"比分对象 {N(last, "patched")} 个（另有 {N(last, "already")} 个已经是新值），球员/射门记录 {N(last, "gmsPatched")} 场，射门事件 {N(last, "shots")} 个",
+        $"{N(last, "patched")} score objects ({N(last, "already")} already new), {N(last, "gmsPatched")} player/shot records, {N(last, "shots")} shot events"), Tone.Dim));
 
-            if (B(last, "hasStats"))
+            if (B(last, "stats"))
             {
                 long wr = N(last, "statsWrites"), items = N(last, "statsItems");
                 list.Add(wr > 0
@@ -388,7 +388,7 @@ namespace FmFc
             // Columns are minute, side, scorer (with an OG mark), assist and source; a missing
             // minute shows as 0'.
             foreach (var g in A(last, "goals"))
-                goals.Add(new[] { N(g, "minute") + "'", S(g, "side") ?? "", S(g, "scorer") + (B(g, "og") ? Z(zh, "（乌龙）", " (OG)") : ""), S(g, "assist") ?? "", S(g, "source") ?? "" });
+                goals.Add(new[] { N(g, "minute") + "'", S(g, "team") ?? "", S(g, "scorer") + (B(g, "og") ? Z(zh, "（乌龙）", " (OG)") : ""), S(g, "assist") ?? "", S(g, "src") ?? "" });
             foreach (var n in Strs(last, "notes")) list.Add(new Line("", n, Tone.Dim));
 
             return list;
@@ -396,9 +396,9 @@ namespace FmFc
 
         internal static string LastKey(JsonElement s)
         {
-            var last = P(s, "last");
+            var last = P(s, "analys");
             // Changes whenever teams, date or at differ; empty when there is no last rewrite.
-            return Has(last) ? S(last, "teams") + "|" + S(last, "date") + "|" + S(last, "at") : "";
+            return Has(last) ? S(last, "teamsText") + "|" + S(last, "date") + "|" + S(last, "at") : "";
         }
 
         // 导出页的结果：开头一行 + 下面一组行。
@@ -457,12 +457,12 @@ namespace FmFc
         // 刚改写过一场 → 给存档横幅用的一句话（没有可读数据就返回 null）。
         internal static string? NoticeText(JsonElement s, bool zh, out Tone tone)
         {
-            var last = P(s, "last");
+            var last = P(s, "analys");
             tone = Tone.Ok;
             if (!Has(last)) return null;
-            var planned = S(last, "planned");
+            var planned = S(last, "chosen");
             var seen = S(last, "finalSeen");
-            string text = Z(zh, $"FM-FC：{S(last, "teams")} 已写回 {planned}（主:客）", "FM-FC: " + S(last, "teams") + " booked as " + planned);
+            string text = Z(zh, $"FM-FC：{S(last, "teamsText")} 已写回 {planned}（主:客）", "FM-FC: " + S(last, "teamsText") + " booked as " + planned);
             if (!string.IsNullOrEmpty(seen))
             {
                 // The tone turns Bad only when a seen score differs; with no seen score it stays

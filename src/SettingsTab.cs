@@ -1134,7 +1134,7 @@ static class SettingsTab
         if (_sub == Sub.Last)
         {
             // only redraw when the last-match record changed (else typed input yanks)
-            if (PagesLogic.P(s, "last").GetRawText() != _lastRaw) Render();
+            if (PagesLogic.P(s, "analys").GetRawText() != _lastRaw) Render();
         }
         else if (_sub == Sub.Status)
         {
@@ -1966,7 +1966,7 @@ static class SettingsTab
     {
         Section(T("上一次改写", "Last rewrite"));
         if (_state == null) { Txt(Cur, T("读取中…", "Loading…"), 12.5f, Dim); return; }
-        var cur = PagesLogic.P(_state.Value, "last");
+        var cur = PagesLogic.P(_state.Value, "analys");
         _lastRaw = cur.GetRawText();
         var lines = PagesLogic.LastLines(_state.Value, _zh, out var goals);
         // Lines with a key come first, then the goal table, then keyless lines as plain notes.
