@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using BepInEx;
 using BepInEx.Logging;
@@ -19,7 +20,7 @@ namespace FmFcExample;
 /// </summary>
 static class Program
 {
-    const string Help = "commands: open prefs|lineup · list · click <text> · type <text> · wait <seconds> · help · quit";
+    const string Help = "commands: open prefs|lineup · list · click <text> · type <text> · wait <seconds> · play · help · quit";
 
     static int Main(string[] args)
     {
@@ -69,6 +70,7 @@ static class Program
                 "click" => Click(game, before, rest),
                 "type" => Type(game, rest),
                 "wait" => Wait(rest),
+                "play" => Play(memory),
                 "help" => Help,
                 _ => "unknown command; " + Help,
             };
@@ -110,6 +112,27 @@ static class Program
             game.Ui.Scroll(port.center, y > port.y + port.height ? 1 : -1);
             Frames(1);
         }
+    }
+
+    /// <summary>Plays the match day's fixtures as the hooks report them, calling what they call (the native
+    /// detours cannot fire here): the copy hook notes both teams of the fixture result, then the comp-stats
+    /// hook notes them again and records both squads once both teams have a name.</summary>
+    static string Play(GameMemory memory)
+    {
+        foreach (var (home, away) in Roster.Fixtures)
+        {
+            var m = memory.Fixture(memory.Team(home.TeamId), memory.Team(away.TeamId));
+            long h = Marshal.ReadInt64((IntPtr)(m.Source + GameMemory.SrcHome)), a = Marshal.ReadInt64((IntPtr)(m.Source + GameMemory.SrcAway));
+            // The copy hook (AssignHook).
+            Teams.Note(h);
+            Teams.Note(a);
+            // The comp-stats hook (CompHook).
+            Teams.Note(h);
+            Teams.Note(a);
+            if (Teams.NameOf(h) != null && Teams.NameOf(a) != null)
+                Rosters.Record(h, a, m.Gms);
+        }
+        return "played " + string.Join(", ", Roster.Fixtures.Select(f => f.Home.Name + " v " + f.Away.Name));
     }
 
     static string Type(GameScreens game, string text)

@@ -18,6 +18,9 @@ static class Roster
 
     public static readonly ClubSpec Home = Club("Home Club", "Home", 101, 1000, 0);
     public static readonly ClubSpec Away = Club("Away Club", "Away", 202, 2000, 5);
+    // The other clubs of the match day; the two River City clubs share one name under different ids.
+    static readonly ClubSpec RiverCity = Club("River City", "River", 303, 3000, 3), RiverCityB = Club("River City", "River B", 304, 4000, 7);
+    static readonly ClubSpec NorthEnd = Club("North End", "North", 405, 5000, 9), Harbour = Club("Harbour Town", "Harbour", 506, 6000, 11);
 
     static ClubSpec Club(string name, string shortName, uint teamId, int firstId, int shift) =>
         new(name, shortName, teamId, Enumerable.Range(0, 16).Select(i => new PlayerSpec(
@@ -26,5 +29,8 @@ static class Roster
 
     public static string NameOf(PlayerSpec p) => p.CommonName.Length > 0 ? p.CommonName : p.FirstName + " " + p.SecondName;
 
-    public static IEnumerable<ClubSpec> Clubs => new[] { Home, Away };
+    public static IEnumerable<ClubSpec> Clubs => new[] { Home, Away, RiverCity, RiverCityB, NorthEnd, Harbour };
+
+    /// <summary>The fixtures of the match day that `play` plays: the next match first.</summary>
+    public static readonly (ClubSpec Home, ClubSpec Away)[] Fixtures = { (Home, Away), (RiverCity, NorthEnd), (Harbour, RiverCityB) };
 }

@@ -20,7 +20,7 @@
 //     +168 pointer to the FULL_CONTRACT object
 //   contract +0 vtable (FULL_CONTRACT +0), +8 player id, +16 team (KTeam), +24 first team
 //            (KFirstTeam); both point at the club's team object
-//   team     a zeroed 0x200-byte block (its fields come with a later issue)
+//   team     a 0x200-byte block: +8 team id, +16 / +24 full / short name (GameMemory.Match.cs)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -95,7 +95,7 @@ namespace GameStub
             var players = new List<PlayerObject>();
             foreach (var club in clubs)
             {
-                var team = new TeamObject(club, Alloc(0x200));
+                var team = Team(club);
                 teams.Add(team);
                 foreach (var p in club.Players) players.Add(Person(p, team));
             }
