@@ -188,7 +188,7 @@ namespace FmFc
                 // matches the position in data.
                 list.Add(new TeamItem
                 {
-                    Name = S(t, "name") ?? "", Short = S(t, "short") ?? "",
+                    Name = S(t, "club") ?? "", Short = S(t, "name") ?? "",
                     Id = (uint)Math.Max(0, N(t, "id")), Roster = B(t, "roster"), Dup = B(t, "dup"), Index = i++
                 });
             }

@@ -258,14 +258,9 @@ internal static class Web
             {
                 Teams.Revalidate();
                 var all = Teams.List();
-                // short 是见过的球队对象上的简称，roster = 见过它的名单，dup = 同名的不止一个
-                return Ok(all.Select(t =>
-                {
-                    var ptrs = Teams.PointersOf(t.Item1, t.Item3);
-                    return new { club = t.Item1, name = t.Item2, id = t.Item3, derby = t.Item4, national = t.Item5,
-                        @short = ptrs.Select(Teams.NameOf).FirstOrDefault(i => i != null)?.Short ?? "",
-                        roster = Rosters.Latest(ptrs.ToHashSet()) != null, dup = all.Count(o => o.Item1 == t.Item1) > 1 };
-                }));
+                // roster = 见过这个球队的名单，dup = 同名的不止一个
+                return Ok(all.Select(t => new { club = t.Item1, name = t.Item2, id = t.Item3, derby = t.Item4, national = t.Item5,
+                    roster = Rosters.Latest(Teams.PointersOf(t.Item1, t.Item3).ToHashSet()) != null, dup = all.Count(o => o.Item1 == t.Item1) > 1 }));
             }
 
             case "GET /api/roster":
