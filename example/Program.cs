@@ -116,9 +116,11 @@ static class Program
 
     /// <summary>Plays the match day's fixtures as the hooks report them, calling what they call (the native
     /// detours cannot fire here): the copy hook notes both teams of the fixture result, then the comp-stats
-    /// hook notes them again and records both squads once both teams have a name.</summary>
+    /// hook notes them again and records both squads once both teams have a name; each hook hands the match
+    /// to the plan as well, through process_match_stats and the archiver. Answers the score each match holds.</summary>
     static string Play(GameMemory memory)
     {
+        var played = new List<string>();
         foreach (var (home, away) in Roster.Fixtures)
         {
             var m = memory.Fixture(memory.Team(home.TeamId), memory.Team(away.TeamId));
@@ -126,13 +128,19 @@ static class Program
             // The copy hook (AssignHook).
             Teams.Note(h);
             Teams.Note(a);
+            Plan.OnSource(m.Source, Mem.Read(m.Source, 128));
             // The comp-stats hook (CompHook).
             Teams.Note(h);
             Teams.Note(a);
             if (Teams.NameOf(h) != null && Teams.NameOf(a) != null)
                 Rosters.Record(h, a, m.Gms);
+            Plan.OnGms(m.Source, m.Gms, false);
+            // process_match_stats (StatsHook), then the archiver (its hook checks a vtable the stand-in's gms lacks).
+            Plan.OnGms(Mem.U64(m.Gms + GameMemory.GmsSource), m.Gms, true);
+            Plan.OnArchive(m.Gms);
+            played.Add($"{Teams.NameOf(h)?.Full} {Mem.U32(m.Source + GameMemory.SrcHomeGoals)}-{Mem.U32(m.Source + GameMemory.SrcAwayGoals)} {Teams.NameOf(a)?.Full}");
         }
-        return "played " + string.Join(", ", Roster.Fixtures.Select(f => f.Home.Name + " v " + f.Away.Name));
+        return "played " + string.Join(", ", played);
     }
 
     static string Type(GameScreens game, string text)

@@ -533,8 +533,8 @@ internal static class Web
         // row passes and three rows fail.
         if (goalsIn.Count > my) throw new ApiError($"我方进了 {my} 个球，但填了 {goalsIn.Count} 行进球");
         if (oppGoalsIn.Count > opp) throw new ApiError($"对方进了 {opp} 个球，但填了 {oppGoalsIn.Count} 行对方进球（oppGoals）");
-        bool ogEvents = root.TryGetProperty("ogEvents", out var og)
-            && og.ValueKind == JsonValueKind.False;
+        bool ogEvents = !(root.TryGetProperty("ogEvents", out var og)
+            && og.ValueKind == JsonValueKind.False);
         ParseStats(root, out var mineSt, out var oppSt);
 
         // Arming happens only after every field has been checked. A rejected body throws earlier

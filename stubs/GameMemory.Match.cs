@@ -36,7 +36,9 @@ namespace GameStub
             W64(gms + GmsSource, src);
             Squad(gms + GmsSquadHome, home.Club);
             Squad(gms + GmsSquadAway, away.Club);
-            return new MatchObjects(home, away, src, gms);
+            var match = new MatchObjects(home, away, src, gms);
+            Result(match, (int)(home.Club.TeamId % 4), (int)(away.Club.TeamId % 3));
+            return match;
         }
 
         // The game keeps a squad in no particular order: here the bench comes before the starters.

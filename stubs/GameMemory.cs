@@ -6,7 +6,7 @@
 //   .text    RVA 0x1000  read-only code: the copy function (AssignSig) with its two helper calls,
 //                        the comp-stats recorder (CompSig), process_match_stats (StatsSig), the
 //                        archiver (ArchiveSig), a reader of the date global (DateSig), small
-//                        helpers. The bytes are for scanning; nothing here is meant to be run.
+//                        helpers. The bytes are for scanning; only the two helpers run (GameMemory.Helpers.cs).
 //   .rdata   RVA 0x4000  read-only data: RTTI complete object locators and the vtables
 //   .data    RVA 0x5000  writable data: the date global, RTTI type descriptors, a few globals
 // and, on the native heap, one player object per player:
@@ -89,6 +89,7 @@ namespace GameStub
             Globals();
             foreach (var (at, label, add) in _fixups) I32(at, _labels[label] + add - (at + 4));
             Marshal.Copy(_img, 0, (IntPtr)Base, ImageSize);
+            Executable();
             SetDate(gameDate);
 
             var teams = new List<TeamObject>();

@@ -6,9 +6,13 @@
  *   ReadProcessMemory            reads through /proc/self/mem: unmapped memory fails (FALSE), no crash
  *   WriteProcessMemory           the same for writes
  *   VirtualQuery                 the region holding an address, from /proc/self/maps
+ *   VirtualAlloc                 fresh pages from mmap, with the protection asked for
+ *   VirtualProtect               mprotect over the pages of a range, answering the old protection
+ *   FlushInstructionCache        clears the instruction cache over a range (code written as data)
  *   StubRegisterModuleW          not in kernel32: lets a stand-in of the game register a module */
 #define _GNU_SOURCE
 #include <fcntl.h>
+#include <sys/mman.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -150,4 +154,50 @@ size_t VirtualQuery(const void *addr, MEMORY_BASIC_INFORMATION *info, size_t len
     }
     fclose(f);
     return answer;
+}
+
+/* PAGE_* of Windows to PROT_*: write-copy is plain write here. */
+static int prot_of(uint32_t p)
+{
+    switch (p & 0xFF) {
+    case 0x02: return PROT_READ;
+    case 0x04: case 0x08: return PROT_READ | PROT_WRITE;
+    case 0x10: return PROT_EXEC;
+    case 0x20: return PROT_READ | PROT_EXEC;
+    case 0x40: case 0x80: return PROT_READ | PROT_WRITE | PROT_EXEC;
+    case 0x01: return PROT_NONE;
+    default: return -1;
+    }
+}
+
+#define MEM_RESERVE 0x2000
+
+/* Reserve alone gives inaccessible pages; at a given address only free pages are taken. */
+void *VirtualAlloc(void *addr, size_t size, uint32_t type, uint32_t protect)
+{
+    int prot = prot_of(protect);
+    if (!size || prot < 0 || !(type & (MEM_COMMIT | MEM_RESERVE))) return 0;
+    if (!(type & MEM_COMMIT)) prot = PROT_NONE;
+    void *p = mmap(addr, size, prot, MAP_PRIVATE | MAP_ANONYMOUS | (addr ? MAP_FIXED_NOREPLACE : 0), -1, 0);
+    return p == MAP_FAILED ? 0 : p;
+}
+
+/* Every page the range touches takes the new protection; the old one is the first page's. */
+BOOL VirtualProtect(void *addr, size_t size, uint32_t protect, uint32_t *old)
+{
+    MEMORY_BASIC_INFORMATION info;
+    int prot = prot_of(protect);
+    if (!size || prot < 0 || !old || !VirtualQuery(addr, &info, sizeof info) || info.State != MEM_COMMIT) return 0;
+    uintptr_t page = (uintptr_t)sysconf(_SC_PAGESIZE), lo = (uintptr_t)addr & ~(page - 1);
+    uintptr_t hi = ((uintptr_t)addr + size + page - 1) & ~(page - 1);
+    if (mprotect((void *)lo, hi - lo, prot) != 0) return 0;
+    *old = info.Protect;
+    return 1;
+}
+
+BOOL FlushInstructionCache(void *process, const void *addr, size_t size)
+{
+    (void)process;
+    if (addr) __builtin___clear_cache((char *)addr, (char *)addr + size);
+    return 1;
 }

@@ -16,8 +16,8 @@ public class HooksInstallTests
         var players = new[] { new PlayerSpec(7, "Tom", "Ashby", "", new DateTime(1995, 2, 3)) };
         using var memory = GameMemory.Create(new[] { new ClubSpec("Home Club", "Home", 101, players) }, new DateTime(2026, 3, 14));
 
-        // Nothing is detoured yet (AbsDetour comes later), so the install answers false: no detour applied.
-        Assert.False(Hooks.InstallNow());
+        Assert.True(Hooks.InstallNow());
+        Assert.Equal("已安装", Hooks.Status);
         Assert.Equal(memory.Base, Hooks.Gp);
         Assert.Equal(memory.AssignRva, Hooks.AssignRva);
         Assert.Equal(memory.CompRva, Hooks.CompRva);
