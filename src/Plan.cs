@@ -196,7 +196,7 @@ internal sealed class Plan
         foreach (var e in engine)
         {
             uint kind = e[1] & 0xFF;
-            if (kind == KGoal) { _events.Add(new[] { e[0], KShot | e[1] & KAway, e[2], GoalIn.None }); ShotsRewritten++; }
+            if (kind == KGoal) { _events.Add(new[] { e[0], KShot | (e[1] & KAway), e[2], GoalIn.None }); ShotsRewritten++; }
             else if (kind != KOwnGoal) _events.Add(e);
         }
         foreach (var g in Goals.Where(g => g.Scorer != GoalIn.Unknown && (!g.Og || _ogEvents)))
@@ -209,7 +209,7 @@ internal sealed class Plan
     List<PGoal> Side(List<GoalIn> given, int count, bool mine, long team, List<uint[]>? engine)
     {
         bool away = mine != MineHome;
-        var ours = new Queue<uint>((engine ?? new()).Where(e => (e[1] & 0xFF) == KGoal && (e[1] & KAway) != 0 == away).Select(e => e[2]));
+        var ours = new Queue<uint>((engine ?? new()).Where(e => (e[1] & 0xFF) == KGoal && ((e[1] & KAway) != 0) == away).Select(e => e[2]));
         var squad = Rosters.Latest(new HashSet<long> { team });
         var late = new Queue<uint>(squad == null ? new List<uint>() : squad.Ids.Take(squad.Starters).Reverse());
         var list = new List<PGoal>();
