@@ -85,7 +85,7 @@ public class TeamsTests : IDisposable
     [Fact]
     public void A_game_date_that_goes_back_is_another_save_and_drops_what_was_seen()
     {
-        Hooks.InstallNow(); Hooks.Ok = true;
+        Assert.True(Hooks.InstallNow() || Hooks.Ok);
         Teams.SetClub("Home Club", 101);
         Play(101, 202);
         SaveWatch.Check("test");
