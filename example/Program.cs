@@ -20,7 +20,7 @@ namespace FmFcExample;
 /// </summary>
 static class Program
 {
-    const string Help = "commands: open prefs|lineup · list · click <text> · type <text> · wait <seconds> · play · help · quit";
+    const string Help = "commands: open prefs|lineup · list · click <text>[@n] · type <text> · wait <seconds> · play · help · quit";
 
     static int Main(string[] args)
     {
@@ -88,7 +88,10 @@ static class Program
     /// <summary>Clicks the shown text that equals the given one (else the first that contains it), through the panel.</summary>
     static string Click(GameScreens game, List<(string Name, string Text, UnityEngine.UIElements.VisualElement El)> texts, string what)
     {
-        var hit = texts.LastOrDefault(t => t.Text.Trim() == what);
+        // "text@n": the n-th shown text that equals it (several buttons may read "+" or "开").
+        int cut = what.LastIndexOf('@');
+        var hit = cut > 0 && int.TryParse(what[(cut + 1)..], out int n) ? texts.Where(t => t.Text.Trim() == what[..cut]).ElementAtOrDefault(n - 1)
+            : texts.LastOrDefault(t => t.Text.Trim() == what);
         if (hit.El == null) hit = texts.LastOrDefault(t => t.Text.Contains(what));
         if (hit.El == null) return "no shown text \"" + what + "\"";
         ScrollIntoView(game, hit.El);
@@ -160,6 +163,8 @@ static class Program
         return $"waited {s} s";
     }
 
+    static bool _keyboard;
+
     /// <summary>Runs a few frames, then prints the texts that appeared and disappeared.</summary>
     static void Changes(List<(string Name, string Text, UnityEngine.UIElements.VisualElement El)> before, GameScreens game)
     {
@@ -168,5 +173,8 @@ static class Program
         var now = game.Texts().Select(t => t.Name + ": " + t.Text).ToList();
         foreach (var t in now.Except(was)) Console.WriteLine("  + " + t);
         foreach (var t in was.Except(now)) Console.WriteLine("  - " + t);
+        // The game's keyboard focus flag: while a text field holds it, the game's key actions stay off.
+        if (SI.Core.ManualSingleton<SI.Input.InputManager>.Instance.m_keyboardFocus != _keyboard)
+            Console.WriteLine("  keyboard focus: " + ((_keyboard = !_keyboard) ? "a text field (game keys held back)" : "the game"));
     }
 }
