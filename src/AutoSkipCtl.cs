@@ -13,7 +13,7 @@ internal static class AutoSkipCtl
     public static int Gen { get; private set; }
     public static bool Terminal { get; private set; }
     public static string State { get; private set; } = "idle";
-    public static string ExpectTitle { get; private set; } = "";
+    public static string ExpectTitle { get; set; } = "";
 
     public static void Set(string state, string text) => throw new NotImplementedException(Owner);
     public static void Add(string logLine) => throw new NotImplementedException(Owner);
