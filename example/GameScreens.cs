@@ -99,7 +99,8 @@ sealed class GameScreens
             _graph.Set(at, TypedValue.Create(PersonRef(p.Id)));
             _graph.Set(at + ".PlayerIndex", TypedValue.Number(p.Id));
             _graph.Set(at + ".TeamSelectionIndex", TypedValue.Number(i));
-            if (i < 11) _graph.Set(at + ".IPPosition", TypedValue.Number(Roster.Positions[i]));
+            // IPPosition: one bit per position, in the game's order of positions (GK 1, SW 2, DL 4 …).
+            if (i < 11) _graph.Set(at + ".IPPosition", TypedValue.Number(1 << Array.IndexOf(GameMemory.Positions, Roster.Positions[i])));
             _graph.Set(at + ".SquadNumberBlankIfInvalid", TypedValue.Number(i + 1));
             _graph.Set(at + ".ShirtName", TypedValue.Text(p.SecondName));
         }

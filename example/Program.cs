@@ -31,6 +31,7 @@ static class Program
         Paths.SetRoot(Path.Combine(data, "BepInEx"));
 
         using var memory = GameMemory.Create(Roster.Clubs, Roster.GameDate);
+        Roster.Cards(memory);
         var game = new GameScreens();
 
         // As BepInEx does: create the plug-in's class and call its Load once, on the main thread.

@@ -14,7 +14,7 @@ static class Roster
     static readonly string[] First = { "Tom", "Ben", "Sam", "Leo", "Max", "Dan", "Joe", "Ian", "Ray", "Eli", "Guy", "Kai", "Ned", "Oli", "Pat", "Rob" };
     static readonly string[] Second = { "Ashby", "Brook", "Carter", "Dale", "Ellis", "Frost", "Grant", "Hale", "Irwin", "Jones", "Kerr", "Lane", "Moss", "Nash", "Owen", "Price" };
     // GK, four defenders, three midfielders, three forwards, then the bench.
-    public static readonly int[] Positions = { 1, 2, 2, 2, 2, 4, 4, 4, 8, 8, 8, 1, 2, 4, 8, 4 };
+    public static readonly string[] Positions = { "GK", "DL", "DC", "DC", "DR", "DM", "MC", "MC", "AML", "ST", "AMR", "GK", "DC", "MC", "ST", "ML" };
 
     public static readonly ClubSpec Home = Club("Home Club", "Home", 101, 1000, 0);
     public static readonly ClubSpec Away = Club("Away Club", "Away", 202, 2000, 5);
@@ -26,6 +26,19 @@ static class Roster
         new(name, shortName, teamId, Enumerable.Range(0, 16).Select(i => new PlayerSpec(
             firstId + i + 1, First[(i + shift) % 16], Second[(i + 2 * shift) % 16], i == 9 ? "Nino" : "",
             new DateTime(1994 + i % 9, 1 + i % 12, 1 + (i * 3) % 28), AlsoNonPlayer: i == 15)).ToList());
+
+    /// <summary>Each player's ability and position ratings in the game's memory: his own position best, a keeper
+    /// only in goal.</summary>
+    public static void Cards(GameMemory memory)
+    {
+        foreach (var club in Clubs)
+            for (int i = 0; i < club.Players.Count; i++)
+            {
+                string own = Positions[i];
+                memory.Card(club.Players[i].Id, 90 + (i * 37 + (int)club.TeamId) % 70,
+                    GameMemory.Positions.Select(p => p == own ? 18 : p == "GK" || own == "GK" ? 1 : 9).ToArray());
+            }
+    }
 
     public static string NameOf(PlayerSpec p) => p.CommonName.Length > 0 ? p.CommonName : p.FirstName + " " + p.SecondName;
 

@@ -438,16 +438,48 @@ namespace FM.UI
     {
         public int m_index;
         protected DatabaseRecordReference(int index) { m_index = index; }
+
+        /// <summary>The property ids of this kind of record: every property a record of the kind has.</summary>
+        public void GetPropertiesInternal(Il2CppSystem.Collections.Generic.List<PropertyID> into)
+        {
+            foreach (var name in Database.Properties(GetType()).Keys) into.Add(new PropertyID { ID = PropertyIdentifierSet.Instance.Register(name) });
+        }
+
+        /// <summary>The property's type, as a record of the kind holds it; null for a property the kind lacks.</summary>
+        public PropertyType GetPropertyTypeInternal(uint id)
+        {
+            var name = PropertyIdentifierSet.Instance.GetInfo(id)?.Name;
+            return name != null && Database.Properties(GetType()).TryGetValue(name, out var v) ? new PropertyType(v) : null;
+        }
+    }
+
+    /// <summary>A property's type: its kind of value, the type of the object referred to (a list's: its items') and whether it is a list.</summary>
+    public sealed class PropertyType
+    {
+        public PropertyType(TypedValue sample)
+        {
+            Kind = sample is ReferenceTypedValue ? "Reference" : sample is NumericTypedValue ? "Numeric" : "Value";
+            var obj = (sample as ReferenceTypedValue)?.m_value;
+            IsList = obj is Il2CppSystem.Collections.Generic.List<TypedValue>;
+            if (obj is Il2CppSystem.Collections.Generic.List<TypedValue> l) obj = l.Count > 0 ? (l[0] as ReferenceTypedValue)?.m_value : null;
+            Type = obj?.GetIl2CppType();
+        }
+        public string Kind { get; }
+        public Il2CppSystem.Type Type { get; }
+        public bool IsList { get; }
     }
 
     public class PersonReference : DatabaseRecordReference
     {
         public PersonReference(int index) : base(index) { }
+        /// <summary>The binding type's instance, whose property list the game gives.</summary>
+        public static PersonReference GetInstance() => new(0);
     }
 
     public class TeamReference : DatabaseRecordReference
     {
         public TeamReference(int index) : base(index) { }
+        public static TeamReference GetInstance() => new(0);
     }
 
     /// <summary>The database's records, by kind (reference type) and index, each a map of named properties; the host fills it.</summary>
@@ -463,6 +495,16 @@ namespace FM.UI
                 if (!Records.TryGetValue(key, out var props)) Records[key] = props = new();
                 props[property] = value;
             }
+        }
+
+        /// <summary>Every property the records of a kind have, with a value of one of them.</summary>
+        public static Dictionary<string, TypedValue> Properties(Type kind)
+        {
+            var all = new Dictionary<string, TypedValue>();
+            lock (Records)
+                foreach (var r in Records.Where(r => r.Key.kind == kind))
+                    foreach (var p in r.Value) all.TryAdd(p.Key, p.Value);
+            return all;
         }
 
         /// <summary>The property's value, or null when the record or the property is unknown.</summary>
