@@ -15,19 +15,23 @@ internal static partial class People
 
     delegate bool ChunkFn(long addr, ReadOnlySpan<long> words, Mbi region);
 
+    // The walks' own buffers (several walks may run at once): they hold copies, so they read as zeros.
+    static readonly List<(long lo, long hi)> WalkBuffers = new();
+
     /// <summary>Walks the committed, readable private memory in 1 MiB chunks until visit answers false or
-    /// maxSeconds pass; answers whether it got through all of it. Our own buffer reads as zeros.</summary>
+    /// maxSeconds pass; answers whether it got through all of it.</summary>
     static unsafe bool Walk(int maxSeconds, ChunkFn visit, out double mb, out bool timedOut)
     {
         long bytes = 0;
         timedOut = false;
         var sw = Stopwatch.StartNew();
         byte[] buf = ArrayPool<byte>.Shared.Rent(WalkChunk);
-        try
+        fixed (byte* b = buf)
         {
-            fixed (byte* b = buf)
+            var mine = ((long)b, (long)b + buf.Length);
+            lock (WalkBuffers) WalkBuffers.Add(mine);
+            try
             {
-                long own = (long)b, ownEnd = own + buf.Length;
                 for (long a = 0x10000; VirtualQuery((nint)a, out var m, Marshal.SizeOf<Mbi>()) != 0;)
                 {
                     long next = (long)m.BaseAddress + (long)m.RegionSize;
@@ -38,19 +42,21 @@ internal static partial class People
                             if (sw.Elapsed.TotalSeconds > maxSeconds) { timedOut = true; return false; }
                             ReadProcessMemoryPtr(Self, (nint)p, (nint)b, (nint)Math.Min(WalkChunk, next - p), out nint n);
                             bytes += n;
-                            long lo = Math.Max(p, own), hi = Math.Min(p + n, ownEnd);
-                            if (lo < hi) new Span<byte>(b + (lo - p), (int)(hi - lo)).Clear();
+                            lock (WalkBuffers)
+                                foreach (var (lo, hi) in WalkBuffers)
+                                    if (Math.Max(p, lo) < Math.Min(p + n, hi)) new Span<byte>(b + (Math.Max(p, lo) - p), (int)(Math.Min(p + n, hi) - Math.Max(p, lo))).Clear();
                             if (n >= 8 && !visit(p, MemoryMarshal.Cast<byte, long>(new ReadOnlySpan<byte>(b, (int)n)), m)) return false;
                         }
                     a = next;
                 }
+                return true;
             }
-            return true;
-        }
-        finally
-        {
-            ArrayPool<byte>.Shared.Return(buf);
-            mb = Math.Round(bytes / 1048576.0, 1);
+            finally
+            {
+                lock (WalkBuffers) WalkBuffers.Remove(mine);
+                ArrayPool<byte>.Shared.Return(buf, clearArray: true);
+                mb = Math.Round(bytes / 1048576.0, 1);
+            }
         }
     }
 

@@ -56,7 +56,7 @@ namespace GameStub
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         static extern void StubRegisterModuleW(string name, IntPtr moduleBase);
 
-        readonly List<IntPtr> _blocks = new();
+        readonly List<(IntPtr At, int Size)> _blocks = new();
         readonly byte[] _img = new byte[ImageSize];
         readonly Dictionary<string, int> _labels = new();
         readonly List<(int At, string Label, int Add)> _fixups = new();
@@ -109,11 +109,11 @@ namespace GameStub
 
         static int PackDate(DateTime d) => d.DayOfYear | d.Year << 16;
 
-        /// <summary>Unregisters the module and frees every block; addresses handed out become invalid.</summary>
+        /// <summary>Unregisters the module and clears and frees every block (freed, a player object would still read as one); addresses handed out become invalid.</summary>
         public void Dispose()
         {
             StubRegisterModuleW(ModuleName, IntPtr.Zero);
-            foreach (var b in _blocks) NativeMemory.AlignedFree((void*)b);
+            foreach (var (b, n) in _blocks) { new Span<byte>((void*)b, n).Clear(); NativeMemory.AlignedFree((void*)b); }
             _blocks.Clear();
         }
 
@@ -121,7 +121,7 @@ namespace GameStub
         {
             var p = NativeMemory.AlignedAlloc((nuint)size, (nuint)align);
             new Span<byte>(p, size).Clear();
-            _blocks.Add((IntPtr)p);
+            _blocks.Add(((IntPtr)p, size));
             return (long)p;
         }
 

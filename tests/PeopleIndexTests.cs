@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using GameStub;
 using Xunit;
 
@@ -45,6 +46,37 @@ public class PeopleIndexTests : IDisposable
         Assert.Equal((_mem.Player(8102).Object, _mem.Player(8102).Person), (obj, person));
         Assert.Equal(new[] { 8101 }, People.Search("jose nun", 10).Select(e => e.Id));
         Assert.Equal(new[] { "Ben Brook-Hale" }, People.Search("brook hale", 10).Select(e => e.Name));
+    }
+
+    [Fact]
+    public void An_id_defined_twice_stays_in_dups_and_resolves_only_when_one_copy_has_a_live_club()
+    {
+        _mem.Duplicate(_mem.Player(8201).Spec, _mem.Teams[0]);
+        Build();
+        try
+        {
+            Assert.Equal(1, People.DupCount);
+            Assert.True(People.IsUnresolved(8201));
+            Teams.Note(_mem.Teams[1].Address);
+            Assert.True(People.Locate(8201, out _, out long person));
+            Assert.Equal(_mem.Player(8201).Person, person);
+            Teams.Note(_mem.Teams[0].Address);
+            Assert.True(People.IsUnresolved(8201));
+        }
+        finally { Teams.Forget(); }
+    }
+
+    [Fact]
+    public void Validate_tells_absent_stale_and_unresolved_ids_apart()
+    {
+        _mem.Duplicate(_mem.Player(8201).Spec, _mem.Teams[0]);
+        Build();
+        Marshal.WriteInt32((IntPtr)(_mem.Player(8102).Person + 8), 8999);
+        var c = People.Validate(new[] { 8101, 8102, 8201, 8301 });
+        Assert.Equal((2, 1), (c.Sampled, c.SampleBad));
+        Assert.Equal(new[] { 8301 }, c.Absent);
+        Assert.Equal(new[] { 8102 }, c.Stale);
+        Assert.Equal(new[] { 8201 }, c.Unresolved);
     }
 
     [Fact]
