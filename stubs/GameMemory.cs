@@ -6,7 +6,7 @@
 //   .text    RVA 0x1000  read-only code: the copy function (AssignSig) with its two helper calls,
 //                        the comp-stats recorder (CompSig), process_match_stats (StatsSig), the
 //                        archiver (ArchiveSig), a reader of the date global (DateSig), small
-//                        helpers. The bytes are for scanning; nothing here is meant to be run.
+//                        helpers. The bytes are for scanning; only the two helpers run (GameMemory.Helpers.cs).
 //   .rdata   RVA 0x4000  read-only data: RTTI complete object locators and the vtables
 //   .data    RVA 0x5000  writable data: the date global, RTTI type descriptors, a few globals
 // and, on the native heap, one player object per player:
@@ -56,7 +56,7 @@ namespace GameStub
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         static extern void StubRegisterModuleW(string name, IntPtr moduleBase);
 
-        readonly List<IntPtr> _blocks = new();
+        readonly List<(IntPtr At, int Size)> _blocks = new();
         readonly byte[] _img = new byte[ImageSize];
         readonly Dictionary<string, int> _labels = new();
         readonly List<(int At, string Label, int Add)> _fixups = new();
@@ -89,6 +89,7 @@ namespace GameStub
             Globals();
             foreach (var (at, label, add) in _fixups) I32(at, _labels[label] + add - (at + 4));
             Marshal.Copy(_img, 0, (IntPtr)Base, ImageSize);
+            Executable();
             SetDate(gameDate);
 
             var teams = new List<TeamObject>();
@@ -109,11 +110,11 @@ namespace GameStub
 
         static int PackDate(DateTime d) => d.DayOfYear | d.Year << 16;
 
-        /// <summary>Unregisters the module and frees every block; addresses handed out become invalid.</summary>
+        /// <summary>Unregisters the module and clears and frees every block (freed, a player object would still read as one); addresses handed out become invalid.</summary>
         public void Dispose()
         {
             StubRegisterModuleW(ModuleName, IntPtr.Zero);
-            foreach (var b in _blocks) NativeMemory.AlignedFree((void*)b);
+            foreach (var (b, n) in _blocks) { new Span<byte>((void*)b, n).Clear(); NativeMemory.AlignedFree((void*)b); }
             _blocks.Clear();
         }
 
@@ -121,7 +122,7 @@ namespace GameStub
         {
             var p = NativeMemory.AlignedAlloc((nuint)size, (nuint)align);
             new Span<byte>(p, size).Clear();
-            _blocks.Add((IntPtr)p);
+            _blocks.Add(((IntPtr)p, size));
             return (long)p;
         }
 
