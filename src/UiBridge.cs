@@ -554,6 +554,7 @@ internal static class UiBridge
         InstallDump();
         InstallSquad();
         Plugin.L.LogInfo("FmFc UI bridge started; Panel patches wait until the native hooks are installed");
+        Plugin.UiStatus = "已启动，等钩子装好再挂界面补丁";
     }
 
     /// <summary>
@@ -570,6 +571,7 @@ internal static class UiBridge
         TryPatch(harmony, AccessTools.Method(typeof(Panel), "Bind"), nameof(PostBind));
         TryPatch(harmony, AccessTools.Method(typeof(Panel), "OnAttachToPanel"), nameof(PostAttach));
         Plugin.L.LogInfo("FmFc UI: Panel patches applied (hooks: " + Hooks.Status + ")");
+        Plugin.UiStatus = "界面补丁已挂上（钩子：" + Hooks.Status + "）";
     }
 
     /// <summary>
@@ -664,6 +666,7 @@ internal static class UiBridge
     private static void LogOnce(string m)
     {
         if (Logged.Add(m)) Plugin.L.LogWarning("FmFc UI: " + m);
+        Plugin.UiStatus = m;
     }
 
     // ---------------- patches ----------------
