@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using BepInEx;
 using BepInEx.Logging;
@@ -19,7 +20,7 @@ namespace FmFcExample;
 /// </summary>
 static class Program
 {
-    const string Help = "commands: open prefs|lineup · list · click <text> · type <text> · wait <seconds> · help · quit";
+    const string Help = "commands: open prefs|lineup · list · click <text> · type <text> · wait <seconds> · play · help · quit";
 
     static int Main(string[] args)
     {
@@ -69,6 +70,7 @@ static class Program
                 "click" => Click(game, before, rest),
                 "type" => Type(game, rest),
                 "wait" => Wait(rest),
+                "play" => Play(memory),
                 "help" => Help,
                 _ => "unknown command; " + Help,
             };
@@ -110,6 +112,35 @@ static class Program
             game.Ui.Scroll(port.center, y > port.y + port.height ? 1 : -1);
             Frames(1);
         }
+    }
+
+    /// <summary>Plays the match day's fixtures as the hooks report them, calling what they call (the native
+    /// detours cannot fire here): the copy hook notes both teams of the fixture result, then the comp-stats
+    /// hook notes them again and records both squads once both teams have a name; each hook hands the match
+    /// to the plan as well, through process_match_stats and the archiver. Answers the score each match holds.</summary>
+    static string Play(GameMemory memory)
+    {
+        var played = new List<string>();
+        foreach (var (home, away) in Roster.Fixtures)
+        {
+            var m = memory.Fixture(memory.Team(home.TeamId), memory.Team(away.TeamId));
+            long h = Marshal.ReadInt64((IntPtr)(m.Source + GameMemory.SrcHome)), a = Marshal.ReadInt64((IntPtr)(m.Source + GameMemory.SrcAway));
+            // The copy hook (AssignHook).
+            Teams.Note(h);
+            Teams.Note(a);
+            Plan.OnSource(m.Source, Mem.Read(m.Source, 128));
+            // The comp-stats hook (CompHook).
+            Teams.Note(h);
+            Teams.Note(a);
+            if (Teams.NameOf(h) != null && Teams.NameOf(a) != null)
+                Rosters.Record(h, a, m.Gms);
+            Plan.OnGms(m.Source, m.Gms, false);
+            // process_match_stats (StatsHook), then the archiver (its hook checks a vtable the stand-in's gms lacks).
+            Plan.OnGms(Mem.U64(m.Gms + GameMemory.GmsSource), m.Gms, true);
+            Plan.OnArchive(m.Gms);
+            played.Add($"{Teams.NameOf(h)?.Full} {Mem.U32(m.Source + GameMemory.SrcHomeGoals)}-{Mem.U32(m.Source + GameMemory.SrcAwayGoals)} {Teams.NameOf(a)?.Full}");
+        }
+        return "played " + string.Join(", ", played);
     }
 
     static string Type(GameScreens game, string text)

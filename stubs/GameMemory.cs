@@ -6,7 +6,7 @@
 //   .text    RVA 0x1000  read-only code: the copy function (AssignSig) with its two helper calls,
 //                        the comp-stats recorder (CompSig), process_match_stats (StatsSig), the
 //                        archiver (ArchiveSig), a reader of the date global (DateSig), small
-//                        helpers. The bytes are for scanning; nothing here is meant to be run.
+//                        helpers. The bytes are for scanning; only the two helpers run (GameMemory.Helpers.cs).
 //   .rdata   RVA 0x4000  read-only data: RTTI complete object locators and the vtables
 //   .data    RVA 0x5000  writable data: the date global, RTTI type descriptors, a few globals
 // and, on the native heap, one player object per player:
@@ -20,7 +20,7 @@
 //     +168 pointer to the FULL_CONTRACT object
 //   contract +0 vtable (FULL_CONTRACT +0), +8 player id, +16 team (KTeam), +24 first team
 //            (KFirstTeam); both point at the club's team object
-//   team     a zeroed 0x200-byte block (its fields come with a later issue)
+//   team     a 0x200-byte block: +8 team id, +16 / +24 full / short name (GameMemory.Match.cs)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -56,7 +56,7 @@ namespace GameStub
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         static extern void StubRegisterModuleW(string name, IntPtr moduleBase);
 
-        readonly List<IntPtr> _blocks = new();
+        readonly List<(IntPtr At, int Size)> _blocks = new();
         readonly byte[] _img = new byte[ImageSize];
         readonly Dictionary<string, int> _labels = new();
         readonly List<(int At, string Label, int Add)> _fixups = new();
@@ -89,13 +89,14 @@ namespace GameStub
             Globals();
             foreach (var (at, label, add) in _fixups) I32(at, _labels[label] + add - (at + 4));
             Marshal.Copy(_img, 0, (IntPtr)Base, ImageSize);
+            Executable();
             SetDate(gameDate);
 
             var teams = new List<TeamObject>();
             var players = new List<PlayerObject>();
             foreach (var club in clubs)
             {
-                var team = new TeamObject(club, Alloc(0x200));
+                var team = Team(club);
                 teams.Add(team);
                 foreach (var p in club.Players) players.Add(Person(p, team));
             }
@@ -109,11 +110,11 @@ namespace GameStub
 
         static int PackDate(DateTime d) => d.DayOfYear | d.Year << 16;
 
-        /// <summary>Unregisters the module and frees every block; addresses handed out become invalid.</summary>
+        /// <summary>Unregisters the module and clears and frees every block (freed, a player object would still read as one); addresses handed out become invalid.</summary>
         public void Dispose()
         {
             StubRegisterModuleW(ModuleName, IntPtr.Zero);
-            foreach (var b in _blocks) NativeMemory.AlignedFree((void*)b);
+            foreach (var (b, n) in _blocks) { new Span<byte>((void*)b, n).Clear(); NativeMemory.AlignedFree((void*)b); }
             _blocks.Clear();
         }
 
@@ -121,7 +122,7 @@ namespace GameStub
         {
             var p = NativeMemory.AlignedAlloc((nuint)size, (nuint)align);
             new Span<byte>(p, size).Clear();
-            _blocks.Add((IntPtr)p);
+            _blocks.Add(((IntPtr)p, size));
             return (long)p;
         }
 
