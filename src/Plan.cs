@@ -204,8 +204,8 @@ internal sealed class Plan
         _events = _events.OrderBy(e => e[0]).ToList();
     }
 
-    /// <summary>One side's goals: a scorer not given is the engine's own scorer of that side, else a
-    /// late starter of the side's latest squad, else none.</summary>
+    /// <summary>One side's goals: a scorer not given is the one of the side's latest squad who plays the
+    /// position given, else the engine's own scorer of that side, else a late starter of that squad, else none.</summary>
     List<PGoal> Side(List<GoalIn> given, int count, bool mine, long team, List<uint[]>? engine)
     {
         bool away = mine != MineHome;
@@ -213,11 +213,21 @@ internal sealed class Plan
         var squad = Rosters.Latest(new HashSet<long> { team });
         var late = new Queue<uint>(squad == null ? new List<uint>() : squad.Ids.Take(squad.Starters).Reverse());
         var list = new List<PGoal>();
+        List<SquadPick.Cand>? cands = null;
+        var used = new Dictionary<int, int>();
         for (int i = 0; i < count; i++)
         {
             var g = i < given.Count ? given[i] : new GoalIn();
             var pg = new PGoal { Minute = g.Minute, Mine = mine, Away = away, Scorer = g.Scorer, Assist = g.Assist, Og = g.Og, Source = "输入" };
-            if (g.Scorer == GoalIn.Unknown)
+            // A position given for an unknown scorer picks one of the squad who plays there.
+            int byPos = g.Scorer == GoalIn.Unknown && g.Pos != null && squad != null
+                ? SquadPick.PickByPos(cands ??= Exporter.ReadCands(squad.Ids.Select(id => (int)id)), g.Pos, used) : -1;
+            if (byPos >= 0)
+            {
+                (pg.Scorer, pg.Source) = ((uint)byPos, "位置 " + g.Pos);
+                used[byPos] = used.GetValueOrDefault(byPos) + 1;
+            }
+            else if (g.Scorer == GoalIn.Unknown)
                 (pg.Scorer, pg.Source) = ours.Count > 0 ? (ours.Dequeue(), "引擎") : late.Count > 0 ? (late.Dequeue(), "最近名单") : (GoalIn.Unknown, "无");
             list.Add(pg);
         }
