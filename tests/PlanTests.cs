@@ -10,15 +10,12 @@ namespace FmFc.Tests;
 /// <summary>Route A's plan on the matches the game's memory stand-in lays out, handed over in the hooks' order.</summary>
 public class PlanTests : IDisposable
 {
-    static ClubSpec Club(string name, uint id, int firstId) => new(name, name.Split(' ')[0], id,
-        Enumerable.Range(1, 14).Select(i => new PlayerSpec(firstId + i, "P", "N" + i, "", new DateTime(1995, 1, i))).ToList());
-
     readonly GameMemory _memory;
 
     public PlanTests()
     {
         TestHost.Init();
-        _memory = GameMemory.Create(new[] { Club("Home Club", 101, 1000), Club("Away Club", 202, 2000), Club("River City", 303, 3000) },
+        _memory = GameMemory.Create(new[] { TestHost.Club("Home Club", 101, 1000), TestHost.Club("Away Club", 202, 2000), TestHost.Club("River City", 303, 3000) },
             new DateTime(2026, 3, 14));
         Assert.True(Hooks.InstallNow());
         Teams.SetClub("Home Club", 101);

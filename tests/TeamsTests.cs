@@ -9,16 +9,13 @@ namespace FmFc.Tests;
 /// <summary>Clubs and squads seen in the matches, as the hooks note them, on the game's memory stand-in.</summary>
 public class TeamsTests : IDisposable
 {
-    static ClubSpec Club(string name, uint id, int firstId) => new(name, name.Split(' ')[0], id,
-        Enumerable.Range(1, 14).Select(i => new PlayerSpec(firstId + i, "P", "N" + i, "", new DateTime(1995, 1, i))).ToList());
-
     readonly GameMemory _memory;
 
     public TeamsTests()
     {
         TestHost.Init();
-        _memory = GameMemory.Create(new[] { Club("Home Club", 101, 1000), Club("Away Club", 202, 2000),
-            Club("River City", 303, 3000), Club("River City", 304, 4000) }, new DateTime(2026, 3, 14));
+        _memory = GameMemory.Create(new[] { TestHost.Club("Home Club", 101, 1000), TestHost.Club("Away Club", 202, 2000),
+            TestHost.Club("River City", 303, 3000), TestHost.Club("River City", 304, 4000) }, new DateTime(2026, 3, 14));
     }
 
     public void Dispose()

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
+using GameStub;
 
 namespace FmFc.Tests;
 
@@ -19,4 +21,8 @@ internal static class TestHost
             Plugin.L = new ManualLogSource("FmFc");
         }
     }
+
+    /// <summary>A club of 14 players with ids firstId + 1 on: the first eleven start.</summary>
+    public static ClubSpec Club(string name, uint id, int firstId) => new(name, name.Split(' ')[0], id,
+        Enumerable.Range(1, 14).Select(i => new PlayerSpec(firstId + i, "P", "N" + i, "", new DateTime(1995, 1, i))).ToList());
 }
