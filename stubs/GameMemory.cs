@@ -110,11 +110,13 @@ namespace GameStub
 
         static int PackDate(DateTime d) => d.DayOfYear | d.Year << 16;
 
-        /// <summary>Unregisters the module and clears and frees every block (freed, a player object would still read as one); addresses handed out become invalid.</summary>
+        /// <summary>Unregisters the module and clears and frees every block (freed, a player object would still read as one); addresses handed out become invalid.
+        /// The cleared image stays allocated, so no later image lies at its address: copies of old objects
+        /// (in the runtime's heap) never carry a later image's vtables.</summary>
         public void Dispose()
         {
             StubRegisterModuleW(ModuleName, IntPtr.Zero);
-            foreach (var (b, n) in _blocks) { new Span<byte>((void*)b, n).Clear(); NativeMemory.AlignedFree((void*)b); }
+            foreach (var (b, n) in _blocks) { new Span<byte>((void*)b, n).Clear(); if (b != (IntPtr)Base) NativeMemory.AlignedFree((void*)b); }
             _blocks.Clear();
         }
 

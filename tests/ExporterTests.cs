@@ -31,7 +31,7 @@ public class ExporterTests : IDisposable
         Teams.SetClub("Home Club", 101);
         Scan.Load(_mem.Base);
         People.Init(_mem.Base);
-        Assert.True(People.StartNow() && People.WaitBuild(30000));
+        Assert.True(People.WaitBuild(30000) && People.StartNow() && People.WaitBuild(30000));
     }
 
     public void Dispose()

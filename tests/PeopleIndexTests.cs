@@ -31,7 +31,8 @@ public class PeopleIndexTests : IDisposable
 
     static void Build()
     {
-        Assert.True(People.StartNow());
+        // A build that an earlier lookup started may still run: it ends first.
+        Assert.True(People.WaitBuild(30000) && People.StartNow());
         Assert.True(People.WaitBuild(30000));
     }
 

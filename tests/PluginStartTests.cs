@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using BepInEx;
+using GameStub;
 using Xunit;
 
 namespace FmFc.Tests;
@@ -35,5 +36,19 @@ public class PluginStartTests
         }
         Assert.Contains("game_plugin.dll is not loaded yet", log);
         Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, "fmfc.cfg")));
+
+        // Once the module is there, the waiting thread installs the hooks on it (ten seconds on, as in
+        // the game) and ends, so it touches no later test's memory.
+        int installs = Installs();
+        using (GameMemory.Create(new[] { TestHost.Club("Home Club", 101, 1000) }, new DateTime(2026, 3, 14)))
+            for (int i = 0; i < 300 && Installs() == installs; i++) Thread.Sleep(100);
+        Assert.Equal(installs + 1, Installs());
+        Assert.Equal("已安装", Hooks.Status);
+    }
+
+    static int Installs()
+    {
+        using var log = new FileStream(Paths.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        return new StreamReader(log).ReadToEnd().Split("hooks installed:").Length - 1;
     }
 }
