@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FM.UI;
+using FmFc;
 using GameStub;
 using SI.Bindable;
 using SI.Core;
@@ -24,9 +25,11 @@ sealed class GameScreens
     readonly List<Panel> _shown = new();
     Bindings.Key _lineupKey;
     bool _picked = true;   // the lineup holds eleven starters and a bench
+    readonly Func<List<MatchObjects>> _playDay;   // plays the match day as `play` does: the next match first
 
-    public GameScreens()
+    public GameScreens(Func<List<MatchObjects>> playDay)
     {
+        _playDay = playDay;
         GameSubsystems.Register(_graph);
         ManualSingleton<InputManager>.Instance = new InputManager();
         foreach (var a in new[] { ("Continue", "<Keyboard>/space"), ("Back", "<Keyboard>/escape"), ("Search", "<Keyboard>/f") })
@@ -271,11 +274,12 @@ sealed class GameScreens
         Show(ask);
     }
 
-    /// <summary>The game plays the match with its own AI and opens the post-match screen.</summary>
+    /// <summary>The game plays and processes the match day (as `play` does) and opens the post-match screen
+    /// with the score the next match's fixture result source holds afterwards.</summary>
     void PlayMatch()
     {
-        var rnd = new Random(Roster.GameDate.DayOfYear);
-        int h = rnd.Next(0, 4), a = rnd.Next(0, 4);
+        var next = _playDay()[0];
+        uint h = Mem.U32(next.Source + GameMemory.SrcHomeGoals), a = Mem.U32(next.Source + GameMemory.SrcAwayGoals);
         var post = NewPanel("PostMatchHistory_Overview");
         post.Add(Text("result-text", $"{Roster.Home.Name} {h} - {a} {Roster.Away.Name}"));
         post.Add(Text("result-note", "比赛结束"));

@@ -32,7 +32,7 @@ static class Program
 
         using var memory = GameMemory.Create(Roster.Clubs, Roster.GameDate);
         Roster.Cards(memory);
-        var game = new GameScreens();
+        var game = new GameScreens(() => PlayDay(memory));
 
         // As BepInEx does: create the plug-in's class and call its Load once, on the main thread.
         var loader = new ManualLogSource("BepInEx");
@@ -71,7 +71,8 @@ static class Program
                 "click" => Click(game, before, rest),
                 "type" => Type(game, rest),
                 "wait" => Wait(rest),
-                "play" => Play(memory),
+                "play" => "played " + string.Join(", ", PlayDay(memory).Select(m =>
+                    $"{Teams.NameOf(m.Home.Address)?.Full} {Mem.U32(m.Source + GameMemory.SrcHomeGoals)}-{Mem.U32(m.Source + GameMemory.SrcAwayGoals)} {Teams.NameOf(m.Away.Address)?.Full}")),
                 "help" => Help,
                 _ => "unknown command; " + Help,
             };
@@ -121,10 +122,11 @@ static class Program
     /// <summary>Plays the match day's fixtures as the hooks report them, calling what they call (the native
     /// detours cannot fire here): the copy hook notes both teams of the fixture result, then the comp-stats
     /// hook notes them again and records both squads once both teams have a name; each hook hands the match
-    /// to the plan as well, through process_match_stats and the archiver. Answers the score each match holds.</summary>
-    static string Play(GameMemory memory)
+    /// to the plan as well, through process_match_stats and the archiver. Answers the matches played, the next
+    /// match first. `play` and the confirmed simulate dialog both play the match day here.</summary>
+    static List<MatchObjects> PlayDay(GameMemory memory)
     {
-        var played = new List<string>();
+        var played = new List<MatchObjects>();
         foreach (var (home, away) in Roster.Fixtures)
         {
             var m = memory.Fixture(memory.Team(home.TeamId), memory.Team(away.TeamId));
@@ -142,9 +144,9 @@ static class Program
             // process_match_stats (StatsHook), then the archiver (its hook checks a vtable the stand-in's gms lacks).
             Plan.OnGms(Mem.U64(m.Gms + GameMemory.GmsSource), m.Gms, true);
             Plan.OnArchive(m.Gms);
-            played.Add($"{Teams.NameOf(h)?.Full} {Mem.U32(m.Source + GameMemory.SrcHomeGoals)}-{Mem.U32(m.Source + GameMemory.SrcAwayGoals)} {Teams.NameOf(a)?.Full}");
+            played.Add(m);
         }
-        return "played " + string.Join(", ", played);
+        return played;
     }
 
     static string Type(GameScreens game, string text)

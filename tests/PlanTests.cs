@@ -127,6 +127,18 @@ public class PlanTests : IDisposable
     }
 
     [Fact]
+    public void A_claimed_plan_is_done_once_the_game_date_moves_past_its_match()
+    {
+        Plan.Arm(2, 0, new List<GoalIn>(), new List<GoalIn>(), true, null, null);
+        Play(Fixture(101, 202));
+        Plan.Tick();
+        Assert.Equal(PlanState.Claimed, Plan.Current!.State);
+        _memory.SetDate(new DateTime(2026, 3, 15));
+        Plan.Tick();
+        Assert.Equal(PlanState.Done, Plan.Current.State);
+    }
+
+    [Fact]
     public void An_expired_or_cancelled_plan_claims_nothing()
     {
         var m = Fixture(101, 202);
