@@ -217,7 +217,7 @@ static class Hooks
 
         try
         {
-            var det = AbsDetour<AssignFn>.Apply(Gp + AssignRva, _hookA, Hex(AssignSig, 15));
+            var det = AbsDetour<AssignFn>.Apply(Gp + AssignRva, _hookA, Hex(AssignSig, 15), ref _origA);
             _origA = det.Original;
             _detA = det;
         }
@@ -227,7 +227,7 @@ static class Hooks
         }
         try
         {
-            var det = AbsDetour<CompFn>.Apply(Gp + CompRva, _hookC, Hex(CompSig, 19));
+            var det = AbsDetour<CompFn>.Apply(Gp + CompRva, _hookC, Hex(CompSig, 19), ref _origC);
             _origC = det.Original;
             _detC = det;
         }
@@ -237,7 +237,7 @@ static class Hooks
         }
         try
         {
-            var det = AbsDetour<StatsFn>.Apply(Gp + StatsRva, _hookS, Hex(StatsSig, 19));
+            var det = AbsDetour<StatsFn>.Apply(Gp + StatsRva, _hookS, Hex(StatsSig, 19), ref _origS);
             _origS = det.Original;
             _detS = det;
         }
@@ -251,7 +251,7 @@ static class Hooks
             try
             {
                 _hookR = ArchiveHookFn;
-                var det = AbsDetour<ArchiveFn>.Apply(Gp + ArchiveRva, _hookR, Hex(ArchiveSig, 19));
+                var det = AbsDetour<ArchiveFn>.Apply(Gp + ArchiveRva, _hookR, Hex(ArchiveSig, 19), ref _origR);
                 _origR = det.Original;
                 _detR = det;
                 ArchiveStatus = "已安装";

@@ -771,11 +771,13 @@ namespace FmFc
             }
 
             string fallbackNote = null;
-            // Name without a valid date: a name that matches no candidate is a Mismatch. When the
-            // scripts differ, the name is not checked and no note is set here.
+            // Name without a valid date: only the candidates with that name go on, and a name that
+            // matches none is a Mismatch. When the scripts differ, the name is not checked and no
+            // note is set here.
             if (bName.Length > 0 && !dobOk && nameCmp)
             {
-                if (!cands.Any(c => NameMatches(bName, c.FirstName, c.LastName, c.CommonName)))
+                cands = cands.Where(c => NameMatches(bName, c.FirstName, c.LastName, c.CommonName)).ToList();
+                if (cands.Count == 0)
                 {
                     return Make(IdentityVerdict.Mismatch, null, $"身份核对不一致（绑定层只有名字）：绑定层[{bSum}] vs 内存[{mSum}]");
                 }
@@ -783,7 +785,8 @@ namespace FmFc
             }
             else if (dobOk && bName.Length == 0)
             {
-                if (!cands.Any(c => c.BirthDate == bDob))
+                cands = cands.Where(c => c.BirthDate == bDob).ToList();
+                if (cands.Count == 0)
                 {
                     return Make(IdentityVerdict.Mismatch, null, $"身份核对不一致（绑定层只有生日）：绑定层[{bSum}] vs 内存[{mSum}]");
                 }

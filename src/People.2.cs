@@ -217,8 +217,8 @@ internal static partial class People
 
     public static string Name(int id)
     {
-        if (NameCache.TryGetValue(id, out var cached)) return cached;
         if (_debugHidden.Contains(id)) return null; // simulated absence
+        if (NameCache.TryGetValue(id, out var cached)) return cached;
         if (!TryGet(id, out long obj, out long person) || !EntryOk(id, obj, person))
         { StartIndex(false, onMiss: true); return null; }
         string t = DisplayName(person);
@@ -479,9 +479,8 @@ internal static partial class People
             foreach (var t in toks) if (!e.Key.Contains(t)) { ok = false; break; }
             if (!ok) continue;
             o.Add(e);
-            if (o.Count >= max) break;
         }
-        return o.OrderBy(e => e.Key.StartsWith(key) ? 0 : 1).ThenBy(e => e.Name.Length).ToList();
+        return o.OrderBy(e => e.Key.StartsWith(key) ? 0 : 1).ThenBy(e => e.Name.Length).Take(max).ToList();
     }
 
     public static string State = "未建立";

@@ -38,7 +38,7 @@ internal static partial class People
                 long back = addr - hs;
                 string key = $"{(teams.Contains(holder) ? "0x" + holder.ToString("X") : "?")}  {hc}@sub0x{ho:X}  +0x{back:X}";
                 byClass[key] = byClass.GetValueOrDefault(key) + 1;
-                if (holders.Count < 4000) holders[hs] = (holder, hc, back, ho);
+                if (holders.Count < 4000) holders[hs] = (holder, hc, hs, back);
             }
         }
         o["holders_by_class"] = byClass.OrderByDescending(k => k.Value).Take(25)

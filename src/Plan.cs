@@ -261,8 +261,10 @@ internal sealed class AbsDetour<T> where T : Delegate
     /// <summary>
     /// The bytes at the address must be the expected ones (whole instructions, at least 14 bytes):
     /// they move to a trampoline that jumps back past them, and a jump to the hook takes their place.
+    /// The trampoline goes into <paramref name="original"/> before the jump is written, so a game thread
+    /// that enters the hook at once finds the original to call.
     /// </summary>
-    public static AbsDetour<T> Apply(long address, T hook, byte[] expectedPrologue)
+    public static AbsDetour<T> Apply(long address, T hook, byte[] expectedPrologue, ref T original)
     {
         int n = expectedPrologue.Length;
         if (n < JmpLen) throw new ArgumentException($"只有 {n} 个字节可覆盖，放不下 {JmpLen} 字节的跳转");
@@ -275,6 +277,7 @@ internal sealed class AbsDetour<T> where T : Delegate
         Marshal.Copy(expectedPrologue, 0, tramp, n);
         Marshal.Copy(Jmp(address + n, JmpLen), 0, tramp + n, JmpLen);
         Kernel32.FlushInstructionCache(Kernel32.GetCurrentProcess(), tramp, (UIntPtr)(uint)(n + JmpLen));
+        System.Threading.Volatile.Write(ref original, Marshal.GetDelegateForFunctionPointer<T>(tramp));
 
         // Bytes past the jump are int3 padding: nothing jumps into the middle of a prologue.
         byte[] patch = Jmp(Marshal.GetFunctionPointerForDelegate(hook).ToInt64(), n);
@@ -284,7 +287,7 @@ internal sealed class AbsDetour<T> where T : Delegate
         Kernel32.VirtualProtect(new IntPtr(address), (UIntPtr)(uint)n, old, out _);
         Kernel32.FlushInstructionCache(Kernel32.GetCurrentProcess(), new IntPtr(address), (UIntPtr)(uint)n);
 
-        return new AbsDetour<T> { Original = Marshal.GetDelegateForFunctionPointer<T>(tramp) };
+        return new AbsDetour<T> { Original = original };
     }
 
     static byte[] Jmp(long to, int len)

@@ -1592,6 +1592,8 @@ static class SettingsTab
     {
         Bg("GET", "/api/roster", null, (d, err) =>
         {
+            // A failed load is shown, and the next state poll loads the squad again.
+            if (err != null) { Say(err, err, false); _rosterKey = ""; return; }
             if (d == null) return;
             _roster = PagesLogic.Roster(d.Value, out _rosterInfo, _zh);
             // Not redrawn while a goal picker is open; Render would recreate the search field the

@@ -119,6 +119,17 @@ public class ExporterTests : IDisposable
     }
 
     [Fact]
+    public void A_card_with_only_a_birth_date_takes_the_copy_born_that_day_and_not_the_live_one()
+    {
+        var card = new Identity.BindingCard { RawDateOfBirth = "1990-01-02" };
+        var born = new Identity.MemoryCand { FirstName = "P0", LastName = "Home0", ContractClub = "Home Club", BirthDate = "1990-01-02", ClubLive = false };
+        var live = new Identity.MemoryCand { FirstName = "P0", LastName = "Home0", ContractClub = "Home Club", BirthDate = "1991-01-03" };
+        var v = Identity.Verify(1001, "Home Club", card, new[] { born, live });
+        Assert.Equal(IdentityVerdict.MemoryOnly, v.Verdict);
+        Assert.Same(born, v.Picked);
+    }
+
+    [Fact]
     public void The_chosen_rules_go_into_the_file_and_are_saved_only_when_remembered()
     {
         string dir = Path.Combine(Path.GetTempPath(), "fmfc-rules-" + Environment.ProcessId), opts = Path.Combine(dir, "options.json");

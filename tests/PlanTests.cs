@@ -172,15 +172,17 @@ public class AbsDetourTests
         try
         {
             Marshal.Copy(Prologue, 0, buf, Prologue.Length);
-            var det = AbsDetour<Fn>.Apply(buf, Hook, Prologue);
+            Fn orig = null!;
+            var det = AbsDetour<Fn>.Apply(buf, Hook, Prologue, ref orig);
 
             byte[] Jmp(long to) => new byte[] { 0xFF, 0x25, 0, 0, 0, 0 }.Concat(BitConverter.GetBytes(to)).ToArray();
             Assert.Equal(Jmp(Marshal.GetFunctionPointerForDelegate(Hook)).Append((byte)0xCC), Mem.Read(buf, 15));
+            Assert.Same(orig, det.Original);
             long tramp = Marshal.GetFunctionPointerForDelegate(det.Original);
             Assert.Equal(Prologue.Concat(Jmp(buf + 15)), Mem.Read(tramp, 29));
 
             // The code now starts with the jump: a second detour with the old bytes is refused, nothing written.
-            var ex = Assert.Throws<InvalidOperationException>(() => AbsDetour<Fn>.Apply(buf, Hook, Prologue));
+            var ex = Assert.Throws<InvalidOperationException>(() => AbsDetour<Fn>.Apply(buf, Hook, Prologue, ref orig));
             Assert.StartsWith("函数开头的字节不对", ex.Message);
             Assert.Equal(0xFF, Marshal.ReadByte(buf));
         }
