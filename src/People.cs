@@ -114,14 +114,14 @@ internal static partial class People
         {
             var (first, second, common) = NamesOf(h.Person);
             byte[] pb = Mem.Read(h.Person, 192);
-            string date = pb.Length >= 140 ? Exporter.DateOf(pb, 136) : null;
+            string date = pb.Length >= Exporter.PBirth + 4 ? Exporter.DateOf(pb, Exporter.PBirth) : null;
             dumps.Add(new {
                 hit = $"0x{h.Person:X}", obj = $"0x{h.ObjStart:X}", cls = h.Class,
                 objCls = h.ObjClass, subOff = $"0x{h.SubOffset:X}",
                 name = new { first, second, common },
                 dob = date,
                 dobPointer = pb.Length >= 176 ? Annot(BitConverter.ToInt64(pb, PContract)) : "",
-                words = DumpObject(h.ObjStart, 256 + (int)h.SubOffset + 256, PCommon),
+                words = DumpObject(h.ObjStart, 256 + (int)h.SubOffset + 256),
             });
         }
         o["dumps"] = dumps;
@@ -222,10 +222,9 @@ internal static partial class People
         string s = Mem.LStr(v);
         if (s.Length > 0) return $"ptr → string 「{s}」";
         // A length-prefixed string can also sit behind a pointer.
-        long p2 = v2;
-        if (p2 >= 0x10000 && p2 < 0x7FFFFFFFFFFF)
+        if (v2 >= 0x10000 && v2 < 0x7FFFFFFFFFFF)
         {
-            s = Mem.LStr(p2);
+            s = Mem.LStr(v2);
             if (s.Length > 0) return $"ptr → ptr → string 「{s}」";
         }
         return "ptr → " + BitConverter.ToString(b);

@@ -1,6 +1,6 @@
 // Stand-in for the game's native memory: the module game_plugin.dll and the heap objects the
 // plug-in reads. Written from the plug-in's reading code only (src/Scan.cs, Hooks.cs, People.cs,
-// People.2.cs, Mem.cs). The host creates it when it starts; it builds, in native memory of this
+// People.Lookup.cs, Mem.cs). The host creates it when it starts; it builds, in native memory of this
 // process, a small PE image that it registers with the kernel32 stand-in as "game_plugin.dll":
 //   headers  RVA 0x0000  "MZ", e_lfanew, "PE\0\0", file header, PE32+ optional header, 3 sections
 //   .text    RVA 0x1000  read-only code: the copy function (AssignSig) with its two helper calls,

@@ -53,7 +53,7 @@ internal static partial class People
     // class vtables
     static long _vp, _vpp, _vpnp, _vpnpp;   // player at +0 / +648; player-and-non-player at +0 / +896
     const string RtContract = ".?AVFULL_CONTRACT@db@@";
-    const int PContract = 168, KTeam = 16, KFirstTeam = 24;
+    internal const int PContract = 168, KTeam = 16, KFirstTeam = 24;
     static long _vk;
 
     static long _gp;
