@@ -72,13 +72,13 @@ static class Hooks
     static VecAssignFn _vecAssign;
     static PoolAllocFn _poolAlloc;
 
-    static long _calls0, _calls1, _calls2, _callsGms, _callsArch;
+    static long _callsAssign, _callsComp, _callsStats, _callsGms, _callsArch;
 
     public static long ArchiveCalls { get { return Interlocked.Read(ref _callsArch); } }
-    public static long AssignCalls { get { return Interlocked.Read(ref _calls0); } }
-    public static long CompCalls { get { return Interlocked.Read(ref _calls1); } }
+    public static long AssignCalls { get { return Interlocked.Read(ref _callsAssign); } }
+    public static long CompCalls { get { return Interlocked.Read(ref _callsComp); } }
     public static long CompGmsCalls { get { return Interlocked.Read(ref _callsGms); } }
-    public static long StatsCalls { get { return Interlocked.Read(ref _calls2); } }
+    public static long StatsCalls { get { return Interlocked.Read(ref _callsStats); } }
 
     public static List<(string, long)> Items()
     {
@@ -366,15 +366,15 @@ static class Hooks
     {
         try
         {
-            Interlocked.Increment(ref _calls0);
-            long s = (long)src;
+            Interlocked.Increment(ref _callsAssign);
+            long s = src;
             if (s != 0)
             {
                 byte[] b = Mem.Read(s, 128);
                 if (b.Length == 128)
                 {
-                    Teams.Note(BitConverter.ToInt64(b, 8));
-                    Teams.Note(BitConverter.ToInt64(b, 16));
+                    Teams.Note(BitConverter.ToInt64(b, Plan.SHome));
+                    Teams.Note(BitConverter.ToInt64(b, Plan.SAway));
                     Plan.OnSource(s, b);
                 }
             }
@@ -393,7 +393,7 @@ static class Hooks
         try
         {
             Interlocked.Increment(ref _callsArch);
-            long gms = Mem.U64((long)spGms);
+            long gms = Mem.U64(spGms);
             // spGms points to the object pointer. Values below 0x10000 are rejected before
             // dereferencing, and the vtable compare confirms the object type.
             if (gms >= 0x10000 && Mem.U64(gms) == Gp + GmsVtableRva)
@@ -410,15 +410,15 @@ static class Hooks
     {
         try
         {
-            Interlocked.Increment(ref _calls1);
+            Interlocked.Increment(ref _callsComp);
             if (a2 != 0 && a3 != 0)
             {
                 Interlocked.Increment(ref _callsGms);
                 byte[] b = Mem.Read(a2, 128);
                 if (b.Length == 128)
                 {
-                    long home = BitConverter.ToInt64(b, 8);
-                    long away = BitConverter.ToInt64(b, 16);
+                    long home = BitConverter.ToInt64(b, Plan.SHome);
+                    long away = BitConverter.ToInt64(b, Plan.SAway);
                     Teams.Note(home);
                     Teams.Note(away);
                     // Rosters are recorded only once both teams have a known name.
@@ -439,10 +439,10 @@ static class Hooks
     {
         try
         {
-            Interlocked.Increment(ref _calls2);
-            long g = (long)gms;
+            Interlocked.Increment(ref _callsStats);
+            long g = gms;
             if (g != 0)
-                Plan.OnGms(Mem.U64(g + 24), g, true);
+                Plan.OnGms(Mem.U64(g + Plan.GSource), g, true);
         }
         catch (Exception e)
         {
@@ -520,7 +520,7 @@ static class Hooks
             throw new InvalidOperationException("事件写入函数不可用");
 
         // The event vector header pointer sits at offset 120 of the match object.
-        long vec = Mem.U64(p + 120);
+        long vec = Mem.U64(p + Plan.SEvents);
         if (ev.Count == 0)
         {
             if (vec != 0)
@@ -535,9 +535,9 @@ static class Hooks
             nint fresh = _poolAlloc(24);
             if (fresh == IntPtr.Zero)
                 throw new InvalidOperationException("池分配返回空");
-            if (!Mem.Write((long)fresh, new byte[24]) || !Mem.Write(p + 120, BitConverter.GetBytes((long)fresh)))
+            if (!Mem.Write(fresh, new byte[24]) || !Mem.Write(p + Plan.SEvents, BitConverter.GetBytes((long)fresh)))
                 throw new InvalidOperationException("写不进事件向量头");
-            vec = (long)fresh;
+            vec = fresh;
         }
 
         nint buf = Marshal.AllocHGlobal(16 * ev.Count);

@@ -21,13 +21,13 @@ internal sealed class Plan
     // The fixture result's source (the 128 bytes the copy hook reads): +8 / +16 home / away team,
     // +0x40 the match date (uint16 day of year, uint16 year, as the date global), +0x44 flags,
     // +0x48 / +0x4C home / away goals (int32, what the copy moves), +120 the event vector header.
-    const int SHome = 8, SAway = 16, SDate = 0x40, SFlags = 0x44, SGoals = 0x48, SEvents = 120;
+    internal const int SHome = 8, SAway = 16, SDate = 0x40, SFlags = 0x44, SGoals = 0x48, SEvents = 120;
     const byte FExtraTime = 1, FPenalties = 2;
     // An event (16 bytes): minute, kind, player, assist. Kind: 1 a shot, 2 a goal, 3 an own goal
     // (its player put it in his own net), +0x100 when it counts for the away side.
     const uint KShot = 1, KGoal = 2, KOwnGoal = 3, KAway = 0x100;
     // The match stats object: +24 the source.
-    const int GSource = 24;
+    internal const int GSource = 24;
 
     /// <summary>Expires an armed plan past ArmLife; a claimed one is done once the game date has moved past its match.</summary>
     public static void Tick()
@@ -68,16 +68,16 @@ internal sealed class Plan
 
     /// <summary>The comp-stats recorder (with both squads) and process_match_stats: the source is
     /// checked again, the squads kept for MissingIds, the team stats written once.</summary>
-    public static void OnGms(long gameSetup, long gms, bool fromStats)
+    public static void OnGms(long src, long gms, bool fromStats)
     {
-        byte[] head = Mem.Read(gameSetup, 128);
+        byte[] head = Mem.Read(src, 128);
         if (head.Length != 128) return;
         lock (Gate)
         {
-            var p = For(gameSetup, head);
+            var p = For(src, head);
             if (p == null) return;
             if (fromStats) p.FinalSeen = $"{BitConverter.ToInt32(head, SGoals)}-{BitConverter.ToInt32(head, SGoals + 4)}";
-            p.Patch(gameSetup);
+            p.Patch(src);
             if (p._gms.Add(gms))
             {
                 p.GmsPatched++;
