@@ -273,8 +273,8 @@ namespace FmFc
                 sb.Append(Z(zh, "（有好几个同名球队，请重新选带编号的）", " (several clubs share this name: pick the one with the number)"));
                 tone = Tone.Bad;
             }
-            long my = N(s, "clubMatches");
-            if (my > 0) sb.Append(Z(zh, $"（已对上 {my} 个球队对象）", $" (matched {my} team objects)"));
+            long matched = N(s, "clubMatches");
+            if (matched > 0) sb.Append(Z(zh, $"（已对上 {matched} 个球队对象）", $" (matched {matched} team objects)"));
             else
             {
                 sb.Append(Z(zh, "（还没在比赛里见到）", " (not seen in a match yet)"));

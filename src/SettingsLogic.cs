@@ -11,8 +11,8 @@ using System.Text.Json.Nodes;
 namespace FmFc;
 
 /// <summary>
-/// 设置菜单的纯逻辑 —— 不碰 Unity / BepInEx / 游戏，所以 SelfTest 直接能测。
-/// （<see cref="FmModMenu"/> 里那层才是 IL2CPP 的 UI。）
+/// 设置菜单的纯逻辑 —— 不碰 Unity / BepInEx / 游戏，所以测试直接能测。
+/// （<see cref="SettingsTab"/> 里那层才是 IL2CPP 的 UI。）
 /// </summary>
 internal static class SettingsLogic
 {
@@ -33,7 +33,7 @@ internal static class SettingsLogic
     public static readonly string[] DifficultyNames = { "新手", "业余", "半职业", "职业", "世界级", "传奇" };
 
     /// <summary>options.json 里 <c>controller</c> 的取值（小写英文键、显示名、英文名）；读不到时按 "auto"。</summary>
-    public static readonly (string Key, string Label, string Hint)[] Controllers =
+    public static readonly (string Key, string Label, string English)[] Controllers =
     {
         ("auto",     "自动",  "Auto"),
         ("keyboard", "键鼠",  "Keyboard"),
@@ -74,10 +74,9 @@ internal static class SettingsLogic
     {
         get
         {
-            var dir = ResolveAppDir(
+            return ResolveAppDir(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 SafeEnv(AppDirEnv), CfgAppDir, Directory.Exists, out _);
-            return dir;
         }
     }
 

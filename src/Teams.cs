@@ -204,10 +204,10 @@ internal static class Rosters
         };
     }
 
-    public static Roster? Latest(HashSet<long> mineTeams)
+    public static Roster? Latest(HashSet<long> teams)
     {
         lock (Gate)
-            return mineTeams.Where(_latest.ContainsKey).Select(t => _latest[t]).OrderByDescending(r => r.At).FirstOrDefault();
+            return teams.Where(_latest.ContainsKey).Select(t => _latest[t]).OrderByDescending(r => r.At).FirstOrDefault();
     }
 
     /// <summary>Whether the team met one of my club's pointers in a match seen.</summary>

@@ -281,7 +281,7 @@ internal static class Web
                 if (string.IsNullOrWhiteSpace(club)) throw new ApiError("没有选球队");
                 // A negative, fractional or too-large id throws in GetUInt32 and comes back as an
                 // internal error.
-                uint id = doc.RootElement.TryGetProperty("id", out var ti) && ti.ValueKind == JsonValueKind.Number ? (uint)ti.GetUInt32() : 0;
+                uint id = doc.RootElement.TryGetProperty("id", out var ti) && ti.ValueKind == JsonValueKind.Number ? ti.GetUInt32() : 0;
                 Teams.Revalidate();
                 // Both name and id must match a listed team. A missing id counts as 0.
                 if (!Teams.List().Any(t => t.Item1 == club && t.Item3 == id))
@@ -376,23 +376,23 @@ internal static class Web
                 // An unparsable or missing id becomes 0, and lookup then goes by name only.
                 uint tid = uint.TryParse(q.GetValueOrDefault("id", ""), out var ti) ? ti : 0;
                 Teams.Revalidate();
-                var match = new List<string>();
+                var fallbackLog = new List<string>();
                 // 找不到球队块：先跑一遍兜底枚举，再找一次
-                var reads = tid != 0 ? Teams.PointersOf(club, tid) : Teams.PointersByName(club);
-                if (reads.Count == 0)
+                var ptrs = tid != 0 ? Teams.PointersOf(club, tid) : Teams.PointersByName(club);
+                if (ptrs.Count == 0)
                 {
-                    Exporter.TeamFallbackRun(club, match);
-                    reads = tid != 0 ? Teams.PointersOf(club, tid) : Teams.PointersByName(club);
+                    Exporter.TeamFallbackRun(club, fallbackLog);
+                    ptrs = tid != 0 ? Teams.PointersOf(club, tid) : Teams.PointersByName(club);
                 }
-                var teams = reads.Select(p => new { ptr = "0x" + p.ToString("X"),
+                var teams = ptrs.Select(p => new { ptr = "0x" + p.ToString("X"),
                                 name = Teams.NameOf(p)?.Full, id = Teams.NameOf(p)?.Id }).ToList();
                 // Still empty after the fallback run, so only its log is returned.
-                if (reads.Count == 0)
-                    return Ok(new { club, found = false, fallback = match });
-                var g = People.TeamGraph(reads, 45);
+                if (ptrs.Count == 0)
+                    return Ok(new { club, found = false, fallback = fallbackLog });
+                var g = People.TeamGraph(ptrs, 45);
                 g["club"] = club;
                 g["teams"] = teams;
-                g["fallback"] = match;
+                g["fallback"] = fallbackLog;
                 return Ok(g);
             }
 
@@ -504,7 +504,7 @@ internal static class Web
 
     // 0xFFFFFFFE = 进球人未知，uint.MaxValue = 没有助攻
     static string NameOr(uint id) =>
-        id == 0xFFFFFFFEu ? "（未知）" : id == uint.MaxValue ? "" : People.Name((int)id) ?? $"#{id}";
+        id == GoalIn.Unknown ? "（未知）" : id == GoalIn.None ? "" : People.Name((int)id) ?? $"#{id}";
 
     static object RosterJson()
     {
@@ -512,7 +512,7 @@ internal static class Web
         if (r == null) return new { club = Settings.Club, at = (string?)null, players = Array.Empty<object>() };
         // The first r.Starters ids are the starters: with Starters = 11, indices 0–10.
         var list = r.Ids.Select((id, i) => new { id, name = NameOr(id), starter = i < r.Starters }).ToList();
-        return new { club = Settings.Club, at = (string?)r.At.ToLocalTime().ToString("MM-dd HH:mm:ss"), players = list };
+        return new { club = Settings.Club, at = r.At.ToLocalTime().ToString("MM-dd HH:mm:ss"), players = list };
     }
 
     static object Arm(string body)
@@ -557,25 +557,25 @@ internal static class Web
         mine = opp = null;
         if (!root.TryGetProperty("stats", out var st) || st.ValueKind == JsonValueKind.Null) return;
         if (st.ValueKind != JsonValueKind.Object) throw new ApiError("stats 要是对象：{mine:{…}, opp:{…}}");
-        mine = Sm("mine", st); opp = Sm("opp", st);
+        mine = ParseSideStats("mine", st); opp = ParseSideStats("opp", st);
     }
 
-    static TeamStatsIn? Sm(string key, JsonElement st)
+    static TeamStatsIn? ParseSideStats(string key, JsonElement st)
     {
         if (!st.TryGetProperty(key, out var o) || o.ValueKind == JsonValueKind.Null) return null;
         if (o.ValueKind != JsonValueKind.Object) throw new ApiError("stats." + key + " 要是对象");
         var s = new TeamStatsIn
         {
-            Shots = Sn("shots", 255), Sot = Sn("sot", 255), Xg = So("xg", 30),
-            Possession = So("possession", 100), Passes = Sn("passes", 5000),
-            PassesCompleted = Sn("passes_completed", 5000), Corners = Sn("corners", 255),
-            Fouls = Sn("fouls", 255), Yellow = Sn("yellow", 255), Red = Sn("red", 255),
+            Shots = IntStat("shots", 255), Sot = IntStat("sot", 255), Xg = DoubleStat("xg", 30),
+            Possession = DoubleStat("possession", 100), Passes = IntStat("passes", 5000),
+            PassesCompleted = IntStat("passes_completed", 5000), Corners = IntStat("corners", 255),
+            Fouls = IntStat("fouls", 255), Yellow = IntStat("yellow", 255), Red = IntStat("red", 255),
         };
         // An object whose fields are all absent or null counts as no stats, the same as a missing
         // key.
         return s.Any ? s : null;
 
-        int? Sn(string k, int hi)
+        int? IntStat(string k, int hi)
         {
             if (!o.TryGetProperty(k, out var v) || v.ValueKind == JsonValueKind.Null) return null;
             if (v.ValueKind != JsonValueKind.Number || !v.TryGetDouble(out double d) || double.IsNaN(d) || d < 0 || d > hi)
@@ -584,7 +584,7 @@ internal static class Web
             // 12, 13.5 → 14.
             return (int)Math.Round(d);
         }
-        double? So(string k, double hi)
+        double? DoubleStat(string k, double hi)
         {
             if (!o.TryGetProperty(k, out var v) || v.ValueKind == JsonValueKind.Null) return null;
             if (v.ValueKind != JsonValueKind.Number || !v.TryGetDouble(out double d) || double.IsNaN(d) || d < 0 || d > hi)
@@ -611,7 +611,7 @@ internal static class Web
             if (!g.Og && e.TryGetProperty("assist", out var a) && a.ValueKind == JsonValueKind.Number)
                 g.Assist = Id(a);
             // 进球人未知时才看名单位置
-            if (!g.Og && g.Scorer == 0xFFFFFFFEu
+            if (!g.Og && g.Scorer == GoalIn.Unknown
                 && e.TryGetProperty("pos", out var ps) && ps.ValueKind == JsonValueKind.String
                 && SquadPick.NormPos(ps.GetString()) is { } nz)
                 g.Pos = nz;
@@ -624,7 +624,7 @@ internal static class Web
                 g.Minute = m;
             }
             // Compared only when an assist was given.
-            if (g.Assist != uint.MaxValue && g.Assist == g.Scorer)
+            if (g.Assist != GoalIn.None && g.Assist == g.Scorer)
                 throw new ApiError("进球人和助攻人不能是同一个人");
             list.Add(g);
         }
@@ -643,20 +643,19 @@ internal static class Web
         // The people index is ensured only once the team is known to exist.
         string? idxErr = Exporter.EnsureIndex(null, default);
         if (idxErr != null) throw new ApiError(idxErr);
-        var coffs = People.ByContract(teamPtrs, out int csc, out int cdur, out string cwhy);
+        var coffs = People.ByContract(teamPtrs, out int scanned, out int withContract, out string cwhy);
         var pool = Exporter.ContractPool(teamPtrs, out string pwhy, out int _, out int _, out string _);
-        var card = Exporter.ReadCands(pool.Select(h => h.Id));
         // ReadCands must return distinct ids, because a repeat makes ToDictionary throw.
-        var cands = card.ToDictionary(c => c.Id);
+        var cands = Exporter.ReadCands(pool.Select(h => h.Id)).ToDictionary(c => c.Id);
         return new
         {
             club, teamPtrs = teamPtrs.Select(p => "0x" + p.ToString("X")),
-            poolSize = People.Count, contractSlots = csc, contractSec = cdur,
-            contractWhy = cwhy, byOff16 = coffs.Count(h => h.Off == 16),
-            byOff24 = coffs.Count(h => h.Off == 24),
+            poolSize = People.Count, contractSlots = scanned, contractSec = withContract,
+            contractWhy = cwhy, byOff16 = coffs.Count(h => h.Off == People.KTeam),
+            byOff24 = coffs.Count(h => h.Off == People.KFirstTeam),
             contractCands = pool.Count, contractWhy2 = pwhy,
             players = pool.Select(h => cands.TryGetValue(h.Id, out var c)
-                ? (object)new { id = h.Id, name = c.Name, at = "+0x" + h.Off.ToString("X"), direct = true, ca = c.Ca, pos = c.R[0] }
+                ? new { id = h.Id, name = c.Name, at = "+0x" + h.Off.ToString("X"), direct = true, ca = c.Ca, pos = c.R[0] }
                 : new { id = h.Id, name = People.Name(h.Id) ?? "", at = "+0x" + h.Off.ToString("X"), direct = true, ca = -1, pos = -1 }),
         };
     }
