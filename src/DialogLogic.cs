@@ -155,8 +155,7 @@ internal static class DialogPanel
             row.style.flexDirection = FlexDirection.Row; row.style.marginTop = 10;
             foreach (var (key, label) in d.Buttons)
             {
-                string k = key;
-                var b = new Button(DelegateSupport.ConvertDelegate<Il2CppSystem.Action>((System.Action)(() => OnClick(d, k)))) { text = label, name = Name + "-button" };
+                var b = new Button(DelegateSupport.ConvertDelegate<Il2CppSystem.Action>((System.Action)(() => OnClick(d, key)))) { text = label, name = Name + "-button" };
                 b.style.color = Color.white; b.style.fontSize = 13;
                 b.style.backgroundColor = new Color(0.22f, 0.25f, 0.31f, 1f);
                 b.style.marginRight = 8; b.style.paddingLeft = b.style.paddingRight = 12;

@@ -123,10 +123,10 @@ internal static class MissingPolicy
     {
         // Covers empty or single-team input, so Max below never runs on an empty list.
         if (cands.Select(c => c.Team).Distinct().Count() <= 1) return cands.ToList();
-        var best18 = cands.Max(c => c.Release);
-        var mid = cands.Where(c => c.Release == best18).ToList();
-        var best10 = mid.Max(c => c.N);
-        return mid.Where(c => c.N == best10).ToList();
+        var bestRelease = cands.Max(c => c.Release);
+        var mid = cands.Where(c => c.Release == bestRelease).ToList();
+        var bestN = mid.Max(c => c.N);
+        return mid.Where(c => c.N == bestN).ToList();
     }
 
     internal static string Clip(string s, int max)

@@ -355,7 +355,7 @@ namespace FmFc
             try
             {
                 var rv = v.TryCast<ReferenceTypedValue>();
-                if (rv == null) { string s = v.AsString(); return s ?? ""; }
+                if (rv == null) return v.AsString() ?? "";
                 var o = rv.m_value;
                 if (o == null) return "";
                 string t = o.GetIl2CppType()?.FullName ?? "";
@@ -642,14 +642,13 @@ namespace FmFc
                     // the round.
                     try
                     {
-                        int removed = UiBridge.OnMain(() =>
+                        batch.NodesRemoved = UiBridge.OnMain(() =>
                         {
-                            var cb = SquadApi.B();
-                            int n = cb != null ? CleanupOnMain(cb) : 0;
+                            var b = SquadApi.B();
+                            int n = b != null ? CleanupOnMain(b) : 0;
                             Slots.Clear();
                             return n;
                         }, 5000);
-                        batch.NodesRemoved = removed;
                     }
                     catch (Exception ex) { Plugin.L.LogWarning("PersonBind cleanup error: " + ex.Message); }
                     batch.ElapsedMs = sw.ElapsedMilliseconds;

@@ -236,7 +236,7 @@ internal static class SquadApi
 
             var begin = Environment.TickCount64;
 
-            var firstBeat = 0L;
+            var enoughSince = 0L;
 
             var answers = new List<SquadAnswer>();
 
@@ -253,17 +253,13 @@ internal static class SquadApi
                         return Snapshot();
                     }, 5000);
 
-                    var frame = shot.answers;
+                    answers = shot.answers;
 
-                    var allGot = shot.allGot;
-
-                    answers = frame;
-
-                    if (allGot)
+                    if (shot.allGot)
                     {
                         break;
                     }
-                    if (doneNow != null && doneNow(frame))
+                    if (doneNow != null && doneNow(answers))
                     {
                         break;
                     }
@@ -271,15 +267,15 @@ internal static class SquadApi
                     // later stops holding. Example: graceAfterEnough 600 and enough first true at
                     // 400 ms: the loop breaks on the first poll at or after 1000 ms, still capped
                     // by totalMs.
-                    if (enough != null && enough(frame))
+                    if (enough != null && enough(answers))
                     {
                         var now = Environment.TickCount64;
-                        if (firstBeat == 0)
+                        if (enoughSince == 0)
                         {
-                            firstBeat = now;
+                            enoughSince = now;
                         }
 
-                        if (now - firstBeat >= graceAfterEnough)
+                        if (now - enoughSince >= graceAfterEnough)
                         {
                             break;
                         }
@@ -839,7 +835,7 @@ internal static class SquadApi
     }
 
     /// <summary>值的 Il2CppType.FullName。</summary>
-    private static string ShortValType(TypedValue v)
+    private static string ValTypeName(TypedValue v)
     {
         if (v == null)
         {
@@ -915,11 +911,11 @@ internal static class SquadApi
                 }
                 else if (pn == "MatchPlayer")
                 {
-                    row.MatchPlayer = ShortValType(kv.Value);
+                    row.MatchPlayer = ValTypeName(kv.Value);
                 }
                 else if (pn == "Tactic")
                 {
-                    row.Tactic = ShortValType(kv.Value);
+                    row.Tactic = ValTypeName(kv.Value);
                 }
             }
 

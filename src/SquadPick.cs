@@ -146,7 +146,7 @@ namespace FmFc
         /// 按 433 挑 1 个门将 + 10 个站位 + 最多 12 个替补。
         /// 不足 11 人 → null。
         /// </summary>
-        internal static (List<(string pos, int id)> starters, List<int> bench, string how)? Pick433(List<Cand> pool)
+        internal static (List<(string pos, int id)> starters, List<int> bench, string note)? Pick433(List<Cand> pool)
         {
             if (pool.Count < 11) return null;
             int Gk(Cand c) => c.R[0] * 256 + c.Ca;
@@ -312,7 +312,7 @@ namespace FmFc
             a.Pos = pick.Value.starters.Select(x => x.pos).ToList();
             a.Bench = pick.Value.bench;
             a.How = "按能力挑的 4-3-3";
-            a.Note = "接口没给预计首发，首发 11 + 替补是我按能力(CA)从接口给的一线队名单里挑的 4-3-3" + pick.Value.how;
+            a.Note = "接口没给预计首发，首发 11 + 替补是我按能力(CA)从接口给的一线队名单里挑的 4-3-3" + pick.Value.note;
             return a;
         }
 

@@ -120,9 +120,9 @@ namespace FmFc
             // Order matters: on-target is raised to at least the goals, then shots to at least
             // on-target, so goals <= on-target <= shots holds. E.g. shots 3, on-target 2, goals 4
             // gives 4/4.
-            var goal = Math.Max(so, goals[i]);
-            if (goal != so && s.Sot != null) notes.Add($"{who[i]}射正 {so} 小于进球 {goals[i]}，改成 {goal}");
-            so = Math.Min(goal, 255);
+            var soN = Math.Max(so, goals[i]);
+            if (soN != so && s.Sot != null) notes.Add($"{who[i]}射正 {so} 小于进球 {goals[i]}，改成 {soN}");
+            so = Math.Min(soN, 255);
             var shN = Math.Max(sh, so);
             if (shN != sh && s.Shots != null) notes.Add($"{who[i]}射门 {sh} 小于射正 {so}，改成 {shN}");
             sh = Math.Min(shN, 255);
@@ -132,13 +132,13 @@ namespace FmFc
 
             // Non-short-circuit & so all three writes run even if one fails.
             var ok = W8(st + OShots, sh) & W8(st + OSot, so) & W8(st + OBlk, blk);
-            var tt = R8(st + OSplitA);
-            var ta = R8(st + OSplitB);
-            if (tt >= 0 && ta >= 0)
+            var splitA0 = R8(st + OSplitA);
+            var splitB0 = R8(st + OSplitB);
+            if (splitA0 >= 0 && splitB0 >= 0)
             {
                 // The split keeps its existing ratio but must sum to the new shots; e.g. A 2, B 6,
                 // shots 12 gives A 3, B 9. If both were 0, all shots go to A.
-                var t = tt + ta > 0 ? (int)Math.Round(sh * (double)tt / (tt + ta)) : sh;
+                var t = splitA0 + splitB0 > 0 ? (int)Math.Round(sh * (double)splitA0 / (splitA0 + splitB0)) : sh;
                 t = Math.Clamp(t, 0, sh);
                 ok &= W8(st + OSplitA, t) & W8(st + OSplitB, sh - t);
             }

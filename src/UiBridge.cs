@@ -112,7 +112,7 @@ internal static class UiBridge
         catch { }
         return false;
     }
-    private static string ZClean(string? s) => string.IsNullOrEmpty(s) ? "" : Exporter.CleanLabel(s!).Replace("\n", " ").Trim();
+    private static string CleanOneLine(string? s) => string.IsNullOrEmpty(s) ? "" : Exporter.CleanLabel(s!).Replace("\n", " ").Trim();
 
     private sealed class TextHit
     {
@@ -151,7 +151,7 @@ internal static class UiBridge
                     if (k == "SIText" || k == "Label" || k == "TextElement" || k == "Button" || n.StartsWith("dialog-"))
                     {
                         var te = el.TryCast<TextElement>();
-                        string txt = te == null ? "" : ZClean(te.text);
+                        string txt = te == null ? "" : CleanOneLine(te.text);
                         if (txt.Length > 0)
                         {
                             Rect wr = el.worldBound;
@@ -1082,8 +1082,7 @@ internal static class UiBridge
             outScreens.Add(new { Id = rec.Id, Roots = roots.Count, Nodes = visited, People = people.Count, PeopleLines = people, TeamLines = teams,
                                  TopNames = names.OrderByDescending(k => k.Value).Take(40).Select(k => $"{k.Value} × {k.Key}").ToList() });
         }
-        var lives = live.Where(r => Shown(r.El)).Select(r => r.Id).Take(30).ToList();
-        return new { LiveIds = lives, Screens = outScreens };
+        return new { LiveIds = live.Where(r => Shown(r.El)).Select(r => r.Id).Take(30).ToList(), Screens = outScreens };
     }
     // ---------------- squad-data tooling: graph walks run on the game's main thread via RunOnMain ----------------
     internal static T OnMain<T>(Func<T> work, int timeoutMs) => RunOnMain(work, timeoutMs);
@@ -1233,24 +1232,24 @@ internal static class UiBridge
             var playerLists = answers.Where(a => a.Path.EndsWith("Players") && a.Got && a.Ids.Count > 0).ToList();
             var targetPlayers = answers.FirstOrDefault(a => a.Root.StartsWith("目标") && a.Path == "Players");
             var otherPlayers = answers.FirstOrDefault(a => a.Root.StartsWith("对照") && a.Path == "Players");
-            var notes2 = new List<string>();
-            if (targetPlayers == null) notes2.Add("没有可问的目标节点");
-            else if (!targetPlayers.Got) notes2.Add($"目标节点的 Players 没有答（路径可能不对：看下面 props 里的列表型属性）");
-            else if (targetPlayers.Ids.Count == 0) notes2.Add("目标节点的 Players 答了但不是球员列表（" + targetPlayers.Kind + "）");
+            var answerNotes = new List<string>();
+            if (targetPlayers == null) answerNotes.Add("没有可问的目标节点");
+            else if (!targetPlayers.Got) answerNotes.Add($"目标节点的 Players 没有答（路径可能不对：看下面 props 里的列表型属性）");
+            else if (targetPlayers.Ids.Count == 0) answerNotes.Add("目标节点的 Players 答了但不是球员列表（" + targetPlayers.Kind + "）");
             else
             {
-                notes2.Add($"目标节点的 Players 给了 {targetPlayers.Ids.Count} 个球员编号");
+                answerNotes.Add($"目标节点的 Players 给了 {targetPlayers.Ids.Count} 个球员编号");
                 if (otherPlayers != null && otherPlayers.Got && otherPlayers.Ids.Count > 0)
                 {
                     // A target list that shares players with our own team's list is probably our
                     // own team, not the opponent.
                     int overlap = targetPlayers.Ids.Intersect(otherPlayers.Ids).Count();
-                    notes2.Add(overlap == 0 ? "和我方球队的名单没有重叠（读的确实是另一队）" : $"和我方球队的名单重叠 {overlap} 人：目标节点读到的可能是我方球队，不是对手");
+                    answerNotes.Add(overlap == 0 ? "和我方球队的名单没有重叠（读的确实是另一队）" : $"和我方球队的名单重叠 {overlap} 人：目标节点读到的可能是我方球队，不是对手");
                 }
-                else notes2.Add("对照（我方）没答出名单，没法核对重叠");
+                else answerNotes.Add("对照（我方）没答出名单，没法核对重叠");
             }
             var elevenish = answers.Where(a => a.Root.StartsWith("目标") && a.Got && a.Ids.Count == 11).Select(a => a.Path).ToList();
-            if (elevenish.Count > 0) notes2.Add("恰好给出 11 个球员编号的路径（可能是预计首发）：" + string.Join("、", elevenish));
+            if (elevenish.Count > 0) answerNotes.Add("恰好给出 11 个球员编号的路径（可能是预计首发）：" + string.Join("、", elevenish));
             object sample = null;
             var best = (targetPlayers != null && targetPlayers.Got && targetPlayers.Ids.Count > 0) ? targetPlayers : playerLists.FirstOrDefault();
             if (best != null) sample = Exporter.DescribeIds(best.Ids, best.Root + " / " + best.Path);
@@ -1258,7 +1257,7 @@ internal static class UiBridge
             {
                 ok = true,
                 target = target == null ? (object)null : new { whence = targetWhy, name = target.Name, node = target.Index, screen = target.Screen },
-                notes = notes2,
+                notes = answerNotes,
                 answers = answers.Select(Slim).ToList(),
                 props_diag = propsReply,
                 teams = sample,
@@ -1281,8 +1280,7 @@ internal static class UiBridge
         {
             var val = TypedValue.Create(new TeamReference(index));
             Il2CppSystem.ReadOnlySpan<char> path = Il2CppSystem.MemoryExtensions.AsSpan("FmFcSquadProbe");
-            var k = B.Set(ref path, val, Bindings.NodeFlags.Constant, Bindings.SetFlags.IfKeyIsNewAndValueIsNotNull);
-            return k.m_key;
+            return B.Set(ref path, val, Bindings.NodeFlags.Constant, Bindings.SetFlags.IfKeyIsNewAndValueIsNotNull).m_key;
         }
         catch (Exception e) { Plugin.L.LogWarning("squadapi: making a TeamReference node failed: " + e); return 0; }
     }
@@ -1322,7 +1320,7 @@ internal static class UiBridge
             if (cap != null) { cap.Title = title; return cap; }
         }
         // no lineup screen readable: report which screens ARE live, so the user knows what to open
-        var why = new List<string>();
+        var tried = new List<string>();
         // When no screen id looks like a lineup, up to 6 visible non-title-bar screens are tried
         // instead. The final reason here replaces the one CaptureFrom left.
         if (lineupRecs.Count == 0)
@@ -1330,7 +1328,7 @@ internal static class UiBridge
             // the lineup screen may have an unusual id: retry with every visible, non-title-bar screen
             foreach (var rec in recs.Where(r => Shown(r.El) && !IsTitleBarId(r.Id)).Take(6))
             {
-                why.Add(rec.Id);
+                tried.Add(rec.Id);
                 var cap = CaptureFrom(rec, throwOnError: false);
                 if (cap != null) { cap.Title = title; cap.Notes.Add($"界面 id “{rec.Id}” 不含 TeamSelection，但绑定树里有阵容；按钮/id 匹配规则要改成它"); return cap; }
             }
@@ -1396,9 +1394,9 @@ internal static class UiBridge
         var squads = new Dictionary<int, int>();
         var names = new Dictionary<int, string>();
         var cap = new LineupCapture { Panel = rec.Id };
-        Slot S(int ms)
+        Slot S(int index)
         {
-            if (!slots.TryGetValue(ms, out var s)) slots[ms] = s = new Slot();
+            if (!slots.TryGetValue(index, out var s)) slots[index] = s = new Slot();
             return s;
         }
         // The first reading for a slot wins. A later different player from another source is only
