@@ -305,8 +305,6 @@ namespace FmFc
                     foreach (var path in PersonPaths)
                     {
                         var fa = new FieldAsk();
-                        string fieldPath = path;
-                        var targetSlot = slot;
                         ValueChangedCallback cb = new Action<SI.Bindable.Bindings.Key, TypedValue>((k, val) =>
                         {
                             // round is this call's round; an answer arriving after a newer round
@@ -317,19 +315,19 @@ namespace FmFc
                                 // That keeps GotCount at most PersonPaths.Length, which the wait
                                 // loop in Fetch compares against.
                                 fa.Got = true;
-                                ReadField(targetSlot, fieldPath, val);
+                                ReadField(slot, path, val);
                             }
                         });
                         fa.Cb = cb;
                         OurFieldBinds.Add(fa);
-                        Il2CppSystem.ReadOnlySpan<char> fspan = Il2CppSystem.MemoryExtensions.AsSpan(fieldPath);
+                        Il2CppSystem.ReadOnlySpan<char> fspan = Il2CppSystem.MemoryExtensions.AsSpan(path);
                         var parentKey = nk;
                         var fk = b.BindOneShot(ref parentKey, ref fspan, SquadApi.Owner, cb);
                         fa.Key = fk.m_key;
                         try
                         {
                             var node = b.GetNode(ref fk);
-                            if (node != null && node.Value != null && !fa.Got) { fa.Got = true; ReadField(targetSlot, fieldPath, node.Value); }
+                            if (node != null && node.Value != null && !fa.Got) { fa.Got = true; ReadField(slot, path, node.Value); }
                         }
                         catch { }
                     }

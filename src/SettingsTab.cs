@@ -167,7 +167,7 @@ static class SettingsTab
         // SettingsLogic.AppDir.
         SettingsLogic.ResolveAppDir(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            Environment.GetEnvironmentVariable("FMFC_APPDIR"), SettingsLogic.CfgAppDir,
+            Environment.GetEnvironmentVariable(SettingsLogic.AppDirEnv), SettingsLogic.CfgAppDir,
             Directory.Exists, out var source);
         return source;
     }
@@ -889,7 +889,7 @@ static class SettingsTab
         AutoSkipRow();
 
         Section(T("插件网页（备用 / 调试）", "Plugin page (backup / debugging)"));
-        Row("http://127.0.0.1:18767/",
+        Row($"http://127.0.0.1:{Web.Port}/",
             T("上面几个小标签已经有网页的全部功能，正常用不着打开网页；网页留作备用和调试，只在本机能打开。",
               "The tabs above have everything the page has; the local page stays for backup and debugging."))
             .Add(SmallButton(T("用浏览器打开", "Open in browser"), OpenWeb));
@@ -1049,7 +1049,7 @@ static class SettingsTab
 
     static void OpenWeb()
     {
-        Process.Start(new ProcessStartInfo("http://127.0.0.1:18767/") { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo($"http://127.0.0.1:{Web.Port}/") { UseShellExecute = true });
         Say("已用默认浏览器打开。", "Opened in the default browser.", true);
     }
 
@@ -1072,7 +1072,7 @@ static class SettingsTab
         catch (Exception ex) { LogOnce("live: " + ex.Message); }
     }
 
-    static VisualElement Cur => _cur ?? (VisualElement)_body;
+    static VisualElement Cur => _cur ?? _body;
 
     // ---------------------------------------------------------- background work
 
@@ -1207,10 +1207,8 @@ static class SettingsTab
         _subRow.style.borderBottomWidth = new StyleFloat(1);
         _subRow.style.borderBottomColor = new StyleColor(new Color(1, 1, 1, 0.1f));
 
-        foreach (Sub s in Enum.GetValues(typeof(Sub)))
+        foreach (Sub sub in Enum.GetValues(typeof(Sub)))
         {
-            // Each button keeps its own page value for its click handler.
-            var sub = s;
             var b = new Button(DelegateSupport.ConvertDelegate<Il2CppSystem.Action>((Action)(() =>
                 GoSub(sub))));
             b.text = SubTitle(sub);
@@ -1544,10 +1542,9 @@ static class SettingsTab
         line.style.flexWrap = Wrap.Wrap;
         foreach (var t in shown)
         {
-            var t1 = t;
             var b = SmallButton(t.Label(_zh), () =>
             {
-                _teamSel = t1;
+                _teamSel = t;
                 FillTeamList();
             });
             b.style.marginBottom = new StyleLength(4);
@@ -1562,10 +1559,10 @@ static class SettingsTab
         }
         _teamListBox.Add(line);
         // Counted without the 60 limit to say how many matches were left out.
-        var more = PagesLogic.FilterTeams(_teams, _teamFilter, int.MaxValue).Count;
-        if (more > shown.Count)
-            Txt(_teamListBox, T($"还有 {more - shown.Count} 个没列出，输入名字筛选。",
-                                $"{more - shown.Count} more: type to filter."), 12f, Dim);
+        var matchCount = PagesLogic.FilterTeams(_teams, _teamFilter, int.MaxValue).Count;
+        if (matchCount > shown.Count)
+            Txt(_teamListBox, T($"还有 {matchCount - shown.Count} 个没列出，输入名字筛选。",
+                                $"{matchCount - shown.Count} more: type to filter."), 12f, Dim);
     }
 
     static void SaveTeam()
@@ -1753,10 +1750,9 @@ static class SettingsTab
         wrap.style.flexWrap = Wrap.Wrap;
         foreach (var p in list)
         {
-            var p1 = p;
             var b = SmallButton(roster
                 ? (p.Starter ? "" : T("(替) ", "(sub) ")) + p.Name
-                : p.Name + " #" + p.Id, () => Choose(p1));
+                : p.Name + " #" + p.Id, () => Choose(p));
             b.style.marginBottom = new StyleLength(4);
             wrap.Add(b);
         }
@@ -1893,9 +1889,8 @@ static class SettingsTab
                 var candidates = PagesLogic.OpponentChoices(_teams, Settings.Club);
                 foreach (var t in candidates.Take(80))
                 {
-                    var t1 = t;
                     var b = SmallButton(t.Name + (t.Dup ? "  #" + t.Id : ""),
-                                        () => { _expOpp = t1; _expOppOpen = false; Render(); });
+                                        () => { _expOpp = t; _expOppOpen = false; Render(); });
                     b.style.marginBottom = new StyleLength(4);
                     wrap.Add(b);
                 }
@@ -1910,9 +1905,8 @@ static class SettingsTab
         foreach (var (v, zh, en) in new (bool?, string, string)[]
         { (null, "自动（标题栏文字顺序）", "Auto"), (true, "我方主场", "We are home"), (false, "我方客场", "We are away") })
         {
-            bool? v1 = v;
-            var b = Btn(ha, T(zh, en), () => { _expHome = v1; Render(); });
-            if (_expHome == v1) b.style.backgroundColor = new StyleColor(Accent);
+            var b = Btn(ha, T(zh, en), () => { _expHome = v; Render(); });
+            if (_expHome == v) b.style.backgroundColor = new StyleColor(Accent);
         }
 
         var act = HRow();
@@ -1968,8 +1962,7 @@ static class SettingsTab
     {
         Section(T("上一次改写", "Last rewrite"));
         if (_state == null) { Txt(Cur, T("读取中…", "Loading…"), 12.5f, Dim); return; }
-        var cur = PagesLogic.P(_state.Value, "analys");
-        _lastRaw = cur.GetRawText();
+        _lastRaw = PagesLogic.P(_state.Value, "analys").GetRawText();
         var lines = PagesLogic.LastLines(_state.Value, _zh, out var goals);
         // Lines with a key come first, then the goal table, then keyless lines as plain notes.
         foreach (var ln in lines.Where(x => x.Key.Length > 0))
